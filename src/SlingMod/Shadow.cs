@@ -1,6 +1,5 @@
 using System;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using SlingMod.Visual;
 using UnityEngine;
 
 namespace SlingMod

@@ -1,0 +1,1 @@
+namespace SlingMod { enum Btn { Trigger } }  // temporary probe, deleted by whoever writes the real Btn

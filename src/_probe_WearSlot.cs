@@ -1,0 +1,1 @@
+namespace SlingMod { enum WearSlot { LeftShoulder } }  // temporary probe, deleted by whoever writes the real WearSlot
