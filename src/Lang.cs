@@ -43,6 +43,16 @@ internal static class Lang
     public static bool HasRussian(string key) =>
         key.StartsWith("tape:") ? RuTape.ContainsKey(key.Substring(5)) : Ru.ContainsKey(key);
 
+    /// <summary>The menu language and how many of the names shown so far have a Russian line.</summary>
+    public static string Describe()
+    {
+        int translated = 0;
+        foreach (string key in Seen)
+            if (HasRussian(key)) translated++;
+        return Names[Russian ? 1 : 0] + " (" + translated + " of " + Seen.Count + " names seen have Russian, "
+            + (Seen.Count - translated) + " do not)";
+    }
+
     // Tape colour names.
     private static readonly Dictionary<string, string> RuTape = new()
     {
@@ -297,5 +307,10 @@ internal static class Lang
         {"Light kit", "Лёгкий набор"},
         {"Pistol in the small of the back", "Пистолет на пояснице"},
         {"Leg rig", "Ножная разгрузка"},
+        {"Tip", "Совет"},
+        {"Open the menu: BoneMenu > Sling.", "Открой меню: BoneMenu > Sling."},
+        {"Hold a gun, then press \"Attach strap to last held item\" in BoneMenu > Sling.", "Возьми оружие и нажми «Надеть ремень на последний предмет в руках» в BoneMenu > Sling."},
+        {"To wear the strap, grip it with your free hand, bring it to your shoulder, chest or hip and let go.", "Чтобы повесить ремень на себя, возьмись за него свободной рукой, поднеси к плечу, груди или бедру и отпусти."},
+        {"Wrap duct tape on a gun: BoneMenu > Sling > Wrap tape > Start wrapping.", "Обмотай оружие изолентой: BoneMenu > Sling > Обмотка лентой > Начать обмотку."},
     };
 }

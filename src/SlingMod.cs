@@ -200,7 +200,7 @@ namespace SlingMod
             else f.SetValue(target, v);
         }
 
-        private static object ConvertTo(object value, Type target)
+        internal static object ConvertTo(object value, Type target)
         {
             if (value == null) return null;
             if (target.IsInstanceOfType(value)) return value;

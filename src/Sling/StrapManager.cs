@@ -469,7 +469,7 @@ namespace SlingMod
                 hs.LookWas = true;
                 return;
             }
-            bool now = ControllerButton.IsPressed(code == 1 ? Btn.A : Btn.B, right);
+            bool now = ControllerButton.IsPressed(code == 1 ? Btn.Primary : Btn.Secondary, right);
             if (now && !hs.LookWas)
             {
                 NextSlot();
@@ -1159,7 +1159,7 @@ namespace SlingMod
                 {
                     return;
                 }
-                second = strap.Slot == WearSlot.ShoulderRight ? WearSlot.ShoulderLeft : WearSlot.ShoulderRight;
+                second = strap.Slot == WearSlot.RightShoulder ? WearSlot.LeftShoulder : WearSlot.RightShoulder;
             }
             if (second == strap.Slot || !WearPoints.Spots[(int)second].Enabled.Value)
             {

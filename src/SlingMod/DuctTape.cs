@@ -172,7 +172,7 @@ namespace SlingMod
             var m = surf.Body.transform.localToWorldMatrix;
             var mc0 = m.GetColumn(0); var mc1 = m.GetColumn(1); var mc2 = m.GetColumn(2); var mc3 = m.GetColumn(3);
             Vector3 d0 = new(mc0.x, mc0.y, mc0.z), d1 = new(mc1.x, mc1.y, mc1.z), d2 = new(mc2.x, mc2.y, mc2.z);
-            Vector3 t = new(mc3.x, mc3.y, mc3.z) - c;
+            Vector3 t = new Vector3(mc3.x, mc3.y, mc3.z) - c;
             float a00 = Vector3.Dot(u, d0), a01 = Vector3.Dot(u, d1), a02 = Vector3.Dot(u, d2), tu = Vector3.Dot(u, t);
             float a10 = Vector3.Dot(v, d0), a11 = Vector3.Dot(v, d1), a12 = Vector3.Dot(v, d2), tv = Vector3.Dot(v, t);
             float a20 = Vector3.Dot(axis, d0), a21 = Vector3.Dot(axis, d1), a22 = Vector3.Dot(axis, d2), tz = Vector3.Dot(axis, t);

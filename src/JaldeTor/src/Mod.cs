@@ -3,6 +3,9 @@ using MelonLoader;
 using SlingMod;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(SlingMod.Mod), "Weapon Sling", SlingMod.Mod.ModVersion, "Example Author")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace SlingMod;
 
 /// <summary>Sling. A sling that a player physically attaches to their gun,

@@ -1,1 +1,0 @@
-namespace SlingMod { enum Btn { Trigger } }  // temporary probe, deleted by whoever writes the real Btn
