@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SlingMod.Tests
+{
+    // The mod keeps its state in static classes, so every test runs in this one collection, one at a
+    // time, against one game started once in a working folder of its own.
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<Play> { }
+
+    public sealed class Play
+    {
+        private static Game? game;
+        private static readonly StringWriter Output = new StringWriter();
+        public static string Folder { get; } = Path.Combine(Path.GetTempPath(), "sling-tests-" + Environment.ProcessId);
+
+        public Play()
+        {
+            if (game != null) return;
+            Directory.CreateDirectory(Folder);
+            Directory.SetCurrentDirectory(Folder);
+            Console.SetOut(Output);
+            game = new Game();
+            game.Start();
+        }
+
+        public static string DataDir => Path.Combine(Folder, "UserData", "WeaponSling");
+
+        // Runs host commands, one a line, and gives back what the player saw meanwhile.
+        public static string Run(params string[] lines)
+        {
+            Output.GetStringBuilder().Clear();
+            foreach (string line in lines) game!.Run(line);
+            return Output.ToString();
+        }
+
+        // A new level with nothing left of the last test: no straps, no guns, the rig where it starts.
+        public static string Fresh(params string[] lines)
+        {
+            Run("press Sling/Remove and forget/Remove all straps", "unload", "load");
+            return Run(lines);
+        }
+    }
+}
