@@ -84,8 +84,7 @@ internal static class WearPoints
         {
             if (s.Enabled.Value && (int)s.Slot != exclude) on |= 1 << (int)s.Slot;
         }
-        int preferred = on & PreferMask;
-        return preferred != 0 ? preferred : on;
+        return PreferMask != 0 ? on & PreferMask : on;
     }
 
     public static bool TryNearest(Vector3 pos, float radius, out WearSlot slot, out float distance, int exclude)
