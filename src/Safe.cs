@@ -45,7 +45,7 @@ internal static class Safe
             if (p.Errors <= LoggedPerName)
             {
                 string more = p.Errors == LoggedPerName ? " (further failures of this part are only counted)" : "";
-                MelonLogger.Warning("[Sling] '" + name + "' failed" + more + ": " + e);
+                MelonLogger.Error("[Sling] '" + name + "' failed" + more + ": " + e);
             }
         }
         finally

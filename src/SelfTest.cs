@@ -76,7 +76,7 @@ namespace SlingMod
             {
                 for (int i = 0; i < 11; i++)
                 {
-                    if (Textures.Get(i) == null) return false;
+                    if (i != 1 && Textures.Get(i) == null) return false;   // 1 = Plain: no picture
                 }
                 return true;
             }, "a picture of the strap could not be made");

@@ -75,8 +75,7 @@ internal static class WearPoints
     public static Vector3 HipAnchor(WearSlot shoulder) =>
         Anchor(shoulder == WearSlot.LeftShoulder ? WearSlot.RightHip : WearSlot.LeftHip);
 
-    // The slots that may catch now: the enabled ones, cut down to PreferMask unless
-    // that would leave none.
+    // The slots that may catch now: the enabled ones, cut down to PreferMask when it is set.
     private static int Allowed(int exclude)
     {
         int on = 0;

@@ -26,6 +26,9 @@ namespace SlingMod.Tests
             Console.SetOut(Output);
             game = new Game();
             game.Start();
+            // The mod simplifies itself when frames take long, and a busy test machine would make
+            // the looks and the swing of one run differ from the next.
+            SlingSettings.AutoSimplify.Value = false;
         }
 
         public static string DataDir => Path.Combine(Folder, "UserData", "WeaponSling");
