@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Host;
 using Xunit;
@@ -46,6 +47,19 @@ namespace SlingMod.Tests
         {
             Run("press Sling/Remove and forget/Remove all straps", "unload", "load");
             return Run(lines);
+        }
+
+        // A second game in a folder of its own: the host program started afresh, fed the lines.
+        public static string NewGame(string folder, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(folder, "s.txt"), lines);
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+            start.ArgumentList.Add(typeof(Game).Assembly.Location);
+            start.ArgumentList.Add("s.txt");
+            using Process p = Process.Start(start)!;
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
         }
     }
 }

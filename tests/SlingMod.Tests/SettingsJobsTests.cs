@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -25,19 +24,6 @@ namespace SlingMod.Tests
         private static int Bands => GameObject.Live.Count(g => g != null && g.name == "SlingStrapBand");
 
         private static Rigidbody Body(string name) => GameObject.Live.First(g => g != null && g.name == name).GetComponent<Rigidbody>()!;
-
-        // A second game in a folder of its own: the host program started afresh, fed the lines.
-        private static string Host(string folder, params string[] lines)
-        {
-            File.WriteAllLines(Path.Combine(folder, "s.txt"), lines);
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
-            start.ArgumentList.Add(typeof(Host.Game).Assembly.Location);
-            start.ArgumentList.Add("s.txt");
-            using Process p = Process.Start(start)!;
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
 
         [Fact]
         public void RemoveAndForgetTakeStrapsOffAndWipeTheGunMemory()
@@ -143,9 +129,9 @@ namespace SlingMod.Tests
             }
 
             string folder = Directory.CreateTempSubdirectory("sling-lang-").FullName;
-            Assert.Contains("[popup] Language: Restart the game", Host(folder, "set " + Tips + "Language / Язык (restart the game) Russian", "quit"));
+            Assert.Contains("[popup] Language: Restart the game", Play.NewGame(folder, "set " + Tips + "Language / Язык (restart the game) Russian", "quit"));
             Assert.Contains("Language = 1", File.ReadAllText(Path.Combine(folder, "UserData", "MelonPreferences.cfg")));
-            Assert.Contains("[page] Снять и забыть >", Host(folder, "menu Sling", "quit"));
+            Assert.Contains("[page] Снять и забыть >", Play.NewGame(folder, "menu Sling", "quit"));
         }
 
         [Fact]

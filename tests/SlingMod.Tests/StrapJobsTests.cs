@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -29,19 +28,6 @@ namespace SlingMod.Tests
 
         private static string Move(string who, Vector3 p) => FormattableString.Invariant($"move {who} {p.x} {p.y} {p.z}");
 
-        // A second game in a folder of its own: the host program started afresh, fed the lines.
-        private static string Host(string folder, params string[] lines)
-        {
-            File.WriteAllLines(Path.Combine(folder, "s.txt"), lines);
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
-            start.ArgumentList.Add(typeof(Host.Game).Assembly.Location);
-            start.ArgumentList.Add("s.txt");
-            using Process p = Process.Start(start)!;
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
-
         [Fact]
         public void StartBuildsTheMenuAndQuitKeepsTheSettingsForTheNextStart()
         {
@@ -51,11 +37,11 @@ namespace SlingMod.Tests
             Assert.Contains("Sling 0.18.0 loaded.", File.ReadAllText(Path.Combine(Play.Folder, "MelonLoader", "Latest.log")));
 
             string folder = Directory.CreateTempSubdirectory("sling-start-").FullName;
-            Host(folder, "set " + Physics + "Stiffness 555", "quit");
+            Play.NewGame(folder, "set " + Physics + "Stiffness 555", "quit");
             string cfg = File.ReadAllText(Path.Combine(folder, "UserData", "MelonPreferences.cfg"));
             foreach (string section in new[] { "[Sling]", "[Sling_Style]", "[Sling_Wear]", "Stiffness = 555" })
                 Assert.Contains(section, cfg);
-            Assert.Contains("[float] Stiffness: 555", Host(folder, "menu Sling/Settings/Strap physics"));
+            Assert.Contains("[float] Stiffness: 555", Play.NewGame(folder, "menu Sling/Settings/Strap physics"));
             Directory.Delete(folder, true);
         }
 
