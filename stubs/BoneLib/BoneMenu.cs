@@ -19,20 +19,16 @@ namespace BoneLib.BoneMenu
         private readonly List<Element> elements = new List<Element>();
         private readonly List<Page> children = new List<Page>();
 
-        private Page(string name, Color color, int maxElements, Page? parent)
+        private Page(string name, Color color)
         {
             Name = name;
             Color = color;
-            MaxElements = maxElements;
-            Parent = parent;
         }
 
-        public static Page Root => root ??= new Page("BoneMenu", Color.white, 0, null);
+        public static Page Root => root ??= new Page("BoneMenu", Color.white);
 
         public string Name { get; }
         public Color Color { get; }
-        public int MaxElements { get; }
-        public Page? Parent { get; }
         public IReadOnlyList<Element> Elements => elements;
 
         // A name made twice on the same page gives the page made the first time.
@@ -43,7 +39,7 @@ namespace BoneLib.BoneMenu
                 if (p.Name == name) { page = p; break; }
             if (page == null)
             {
-                page = new Page(name, color, maxElements, this);
+                page = new Page(name, color);
                 children.Add(page);
             }
             if (createLink && !elements.Exists(e => e is PageLinkElement link && link.LinkedPage == page))

@@ -48,7 +48,7 @@ namespace Host
         private readonly List<GameObject> items = new List<GameObject>();
         public bool Quit { get; private set; }
 
-        public static void Say(string line) => Console.WriteLine(line);
+        private static void Say(string line) => Console.WriteLine(line);
 
         // What MelonLoader does at the game's start, then the first level.
         public void Start()
@@ -202,7 +202,7 @@ namespace Host
         }
 
         // The game's frame: Update, FixedUpdate (one step a frame at 90 Hz) with the physics, LateUpdate.
-        public void Frames(int n)
+        private void Frames(int n)
         {
             for (int i = 0; i < n; i++)
             {
@@ -232,6 +232,7 @@ namespace Host
                 go.transform.position += new Vector3(0f, -low, 0f);
                 rb.velocity = new Vector3(rb.velocity.x * 0.5f, 0f, rb.velocity.z * 0.5f);
                 rb.angularVelocity = rb.angularVelocity * 0.5f;
+                if (rb.velocity.magnitude < 0.05f) rb.Sleep();   // a body at rest sleeps until a force wakes it
             }
         }
 
@@ -311,7 +312,11 @@ namespace Host
             hand.m_CurrentAttachedGO = item;
             Follow();
             Rigidbody? rb = item.GetComponent<Rigidbody>();
-            if (rb != null) rb.velocity = Vector3.zero;
+            if (rb != null)
+            {
+                rb.velocity = Vector3.zero;
+                rb.WakeUp();
+            }
             Hooking.RaiseGrabObject(item, hand);
             Say("[host] " + (side == 1 ? "right" : "left") + " hand holds " + item.name);
         }

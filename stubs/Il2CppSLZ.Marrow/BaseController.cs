@@ -2,8 +2,8 @@
 // controller's vibration motor). The buttons are read by the mod through one method each:
 // GetTriggerButton, GetGrabbingGrip, GetPrimaryInteractionButton (A/X) and
 // GetSecondaryInteractionButton (B/Y). The host holds a button down with SetPressed. The motor
-// buzzes with haptor.Haptic_Tap(amplitude); each buzz is kept as LastBuzz / BuzzCount on the
-// Haptor and announced through Haptor.Buzzed, for the host to show.
+// buzzes with haptor.Haptic_Tap(amplitude); each buzz is announced through Haptor.Buzzed, for the
+// host to show.
 using System;
 using UnityEngine;
 
@@ -24,8 +24,6 @@ namespace Il2CppSLZ.Marrow
 
         public void SetPressed(Button button, bool down) => pressed[(int)button] = down;
 
-        public bool IsPressed(Button button) => pressed[(int)button];
-
         public bool GetTriggerButton() => pressed[(int)Button.Trigger];
         public bool GetGrabbingGrip() => pressed[(int)Button.Grip];
         public bool GetPrimaryInteractionButton() => pressed[(int)Button.Primary];
@@ -43,14 +41,8 @@ namespace Il2CppSLZ.Marrow
 
         public static event Action<BaseController, float>? Buzzed;
 
-        // What the motor did last (amplitude 0..1) and how often it buzzed.
-        public float LastBuzz { get; private set; }
-        public int BuzzCount { get; private set; }
-
         public void Haptic_Tap(float amplitude)
         {
-            LastBuzz = amplitude;
-            BuzzCount++;
             Buzzed?.Invoke(controller, amplitude);
         }
     }

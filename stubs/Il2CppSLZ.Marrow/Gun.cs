@@ -1,6 +1,6 @@
 // Stands in for Il2CppSLZ.Marrow.Gun (a BONELAB firearm): a component on a gun's object. The host
 // pulls the trigger by calling Fire(); the mod sees each shot through a Harmony postfix on Fire,
-// so Fire stays a real method that is never inlined. ShotsFired counts the shots.
+// so Fire stays a real method that is never inlined.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,12 +8,9 @@ namespace Il2CppSLZ.Marrow
 {
     public class Gun : Component
     {
-        public int ShotsFired { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Fire()
         {
-            ShotsFired++;
         }
     }
 }

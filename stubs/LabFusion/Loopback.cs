@@ -18,9 +18,6 @@ namespace LabFusion.Network
         public static bool On { get; private set; }
         public static Transform? OtherHead { get; private set; }   // the host may move it
         public static int PacketsSent;
-        public static long BytesSent;
-        public static int PacketsDelivered;
-        public static int HandlerErrors;
         private static GameObject? otherObject;
 
         // localHead: the local player's head; the other player's head is made 2 m in front of it,
@@ -63,7 +60,6 @@ namespace LabFusion.Network
         internal static void Send(byte[] frame, RelayType type)
         {
             PacketsSent++;
-            BytesSent += frame.Length;
             if (type == RelayType.ToServer || type == RelayType.ToClients) Deliver(frame, LocalId);
             if (type == RelayType.ToClients || type == RelayType.ToOtherClients) Deliver(frame, OtherId);
         }
@@ -75,12 +71,10 @@ namespace LabFusion.Network
             reader.SerializeValue(ref tag);
             var handler = ModuleMessageManager.HandlerAt(tag);
             if (handler == null) return;
-            PacketsDelivered++;
             try { handler.Handle(new ReceivedMessage(sender, frame, 2)); }
             catch (Exception e)
             {
                 // As in Fusion, a receiver's fault does not reach the sender.
-                HandlerErrors++;
                 Console.WriteLine("[LabFusion] Error handling message " + handler.GetType().Name + ": " + e);
             }
         }

@@ -146,8 +146,6 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
 
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
         internal override Bounds WorldBounds()
         {
             if (m_Positions.Length == 0) return base.WorldBounds();

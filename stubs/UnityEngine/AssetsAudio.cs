@@ -38,16 +38,6 @@ namespace UnityEngine
                 m_Data[(start + i) % m_Data.Length] = data[i];
             return true;
         }
-
-        // Reads from frame offsetSamples on, wrapping past the end.
-        public bool GetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            if (m_Data.Length == 0) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++)
-                data[i] = m_Data[(start + i) % m_Data.Length];
-            return true;
-        }
     }
 
     public class AudioSource : Component

@@ -16,9 +16,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-
-        // Counts the uploads to the graphics card (Apply, LoadImage).
-        public uint updateCount { get; protected set; }
     }
 
     public sealed class Texture2D : Texture
@@ -41,11 +38,8 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => m_Pixels[Index(x, y)];
 
-        // Every pixel, row by row from the bottom-left.
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-
-        // Sends the pixels to the graphics card.
-        public void Apply() => updateCount++;
+        // Sends the pixels to the graphics card: nothing to do without one.
+        public void Apply() { }
 
         // Sizes the texture to the image and takes its rows (top-down in the image) bottom-up.
         internal void TakeImage(int w, int h, byte[] rgba)
@@ -59,7 +53,6 @@ namespace UnityEngine
                     int s = ((h - 1 - y) * w + x) * 4;
                     m_Pixels[y * w + x] = new Color(rgba[s] / 255f, rgba[s + 1] / 255f, rgba[s + 2] / 255f, rgba[s + 3] / 255f);
                 }
-            updateCount++;
         }
 
         private int Index(int x, int y) => Wrap(y, m_Height) * m_Width + Wrap(x, m_Width);
