@@ -42,9 +42,6 @@ namespace SlingMod
         {
             var t = new Tally();
             t.Sb.AppendLine("Sling 0.18.0 self-test, " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            Try(t, "Shader that takes vertex colours", () => Visuals.VertexColors,
-                "the strap and the tape would be drawn flat, without light and shade");
-
             Try(t, "Head found", () => Player.Head != null,
                 "wear spots and light need the head; try again once you are in a level");
             Try(t, "Both hands found", () => Player.LeftHand != null && Player.RightHand != null,
@@ -285,6 +282,8 @@ namespace SlingMod
                 if (m != null) UnityEngine.Object.Destroy(m);
                 return good;
             }, "no shader was usable; the strap and the tape would be invisible or pink");
+            Try(t, "Shader that takes vertex colours", () => Visuals.VertexColors,
+                "the strap and the tape would be drawn flat, without light and shade");
 
             Try(t, "Data folder can be written", () =>
             {

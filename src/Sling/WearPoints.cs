@@ -75,7 +75,7 @@ internal static class WearPoints
     public static Vector3 HipAnchor(WearSlot shoulder) =>
         Anchor(shoulder == WearSlot.LeftShoulder ? WearSlot.RightHip : WearSlot.LeftHip);
 
-    // The slots that may catch now: the enabled ones, cut down to PreferMask when it is set.
+    // The slots that may catch now: the enabled ones, cut down to PreferMask while that leaves any.
     private static int Allowed(int exclude)
     {
         int on = 0;
@@ -83,7 +83,8 @@ internal static class WearPoints
         {
             if (s.Enabled.Value && (int)s.Slot != exclude) on |= 1 << (int)s.Slot;
         }
-        return PreferMask != 0 ? on & PreferMask : on;
+        int preferred = on & PreferMask;
+        return preferred != 0 ? preferred : on;
     }
 
     public static bool TryNearest(Vector3 pos, float radius, out WearSlot slot, out float distance, int exclude)

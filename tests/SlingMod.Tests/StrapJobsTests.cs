@@ -86,7 +86,14 @@ namespace SlingMod.Tests
             Assert.Contains("[popup] Sling attached: left shoulder", seen);
             Assert.Contains(GameObject.Live, g => g != null && g.name == "SlingStrapClip");
 
-            seen = Play.Run("hold left grip", "frames 5", Move("left", new Vector3(-0.2f, 1.0f, 0.8f)), "frames 5", "let left grip", "frames 5");
+            // A second point by hand with the default "which spot catches": off the right shoulder and back on.
+            var right = new Vector3(0.2f, 1.45f, 0f);
+            seen = Play.Run("frames 30", Move("left", right), "frames 2", "hold left grip", "frames 5",
+                Move("left", new Vector3(0.2f, 1.0f, 0.8f)), "frames 5", Move("left", right), "frames 5", "let left grip", "frames 5");
+            Assert.Contains("[popup] Second point removed", seen);
+            Assert.Contains("[popup] Second point attached: left shoulder + right shoulder", seen);
+
+            seen = Play.Run(Move("left", shoulder), "frames 2", "hold left grip", "frames 5", Move("left", new Vector3(-0.2f, 1.0f, 0.8f)), "frames 5", "let left grip", "frames 5");
             Assert.Contains("[popup] Sling removed", seen);
 
             seen = Play.Run(Move("left", Lowest(Band())), "frames 2", "hold left grip", "frames 5",
@@ -163,8 +170,9 @@ namespace SlingMod.Tests
                 WearPoints.PreferMask = 1 << (int)WearSlot.Back;
                 Assert.True(WearPoints.TryNearest(at, 1f, out slot, out _, -1));
                 Assert.Equal(WearSlot.Back, slot);
-                WearPoints.PreferMask = 1 << (int)WearSlot.Neck;   // only a spot that is off: none
-                Assert.False(WearPoints.TryNearest(at, 1f, out _, out _, -1));
+                WearPoints.PreferMask = 1 << (int)WearSlot.Neck;   // only a spot that is off: any enabled one
+                Assert.True(WearPoints.TryNearest(at, 1f, out slot, out _, -1));
+                Assert.Equal(WearSlot.LeftShoulder, slot);
             }
             finally
             {

@@ -65,12 +65,16 @@ namespace SlingMod.Tests
         [Fact]
         public void ReportSelfTestAndSupportFilesAreWrittenAndCleanUpWaitsForNoStraps()
         {
+            // Two seconds after a start, before any strap is made, every check is fine.
+            string folder = Directory.CreateTempSubdirectory("sling-selftest-").FullName;
+            Assert.Matches(@"\[popup\] Self-test: All \d+ checks are fine\.",
+                Play.NewGame(folder, "frames 180", "press " + Safety + "Run the self-test (selftest.txt)"));
+            Directory.Delete(folder, true);
+
             Play.Fresh("spawn ReportGun", "grab right ReportGun", Attach, "frames 120",
                 "press Sling/Settings/Guns, sharing and diagnostics/Write a diagnostics report",
-                "press " + Safety + "Run the self-test (selftest.txt)", "press " + Safety + "Write one support file (support.txt)");
+                "press " + Safety + "Write one support file (support.txt)");
             Assert.Contains("ReportGun: model", Data("report.txt"));
-            // Every check is fine, but for the two on the time the mod took: that is the machine's load as much as the mod's.
-            Assert.DoesNotContain(Data("selftest.txt").Split('\n'), l => l.Contains("FAIL") && !l.Contains("Time per frame") && !l.Contains("Simplification"));
             string support = Data("support.txt");
             Assert.Contains("---- self-test ----", support);
             Assert.Contains("[Sling] Sling - Strap added to the item.", support.Substring(support.IndexOf("MelonLoader/Latest.log")));
@@ -112,7 +116,7 @@ namespace SlingMod.Tests
             }
             finally { Play.Run("fusion off", "load"); }
             Assert.True(StrapManager.Count == 0 && TapeTool.TotalWraps == 0 && !FittingRoom.On && RemoteStraps.Count == 0);
-            Assert.Matches(@"Cleaned up \d+ object\(s\) left behind at the level change", seen);
+            Assert.DoesNotContain("Cleaned up", seen);   // what was in use was closed by its own code, not swept
             Assert.DoesNotContain(GameObject.Live, g => g != null && g.name.StartsWith("Sling") && !g.name.StartsWith("SlingMount") && !g.KeptOnLoad);
         }
 

@@ -48,9 +48,9 @@ public class Mod : MelonMod
     {
         Safe.Run("unload", () => StrapManager.ClearAll());
         Safe.Run("unload tape", () => TapeTool.OnLevelUnloaded());
-        Safe.Run("unload sweep", () => Cleanup.OnLevelUnloaded());
         Safe.Run("unload fitting room", () => FittingRoom.Close());
         Safe.Run("unload remote straps", () => RemoteStraps.Clear());
+        Safe.Run("unload sweep", () => Cleanup.OnLevelUnloaded());
     }
 
     public override void OnUpdate()
