@@ -112,7 +112,7 @@ namespace Host
                     Say("menu [path] | press <path> | set <path> <value> | spawn <name> [length] | grab <left|right> <name> | drop <left|right>"
                         + " | move <head|left|right|name> x y z | turn <head|name> yaw | aim <left|right> <name|x y z>"
                         + " | hold <left|right> <trigger|grip|a|b> | let <left|right> <button> | fire <name> | frames <n>"
-                        + " | fusion <on|off> | scene | clipboard [text] | unload | load | quit");
+                        + " | fusion <on|off> | light <intensity> | scene | clipboard [text] | unload | load | quit");
                     return true;
                 case "menu":
                     if (a.Length == 1) ShowTree(Page.Root, "");
@@ -175,6 +175,11 @@ namespace Host
                     if (a[1] == "on") Loopback.Start(head);
                     else Loopback.Stop();
                     Say("[host] fusion " + (Loopback.On ? "on: one other player in the server" : "off"));
+                    return true;
+                case "light":
+                    Need(a, 2);
+                    RenderSettings.ambientIntensity = Num(a[1]);
+                    Say("[host] the level's light is " + a[1]);
                     return true;
                 case "scene":
                     ShowScene();
@@ -397,7 +402,8 @@ namespace Host
                 if (go == null) continue;
                 int depth = 0;
                 for (Transform? t = go.transform.parent; t != null; t = t.parent) depth++;
-                string line = new string(' ', depth * 2) + go.name + (go.activeSelf ? "" : " (inactive)") + " at " + V(go.transform.position);
+                string line = new string(' ', depth * 2) + go.name + (go.activeSelf ? "" : " (inactive)") + " at " + V(go.transform.position)
+                    + " facing " + V(go.transform.forward);
                 Mesh? mesh = go.GetComponent<MeshFilter>()?.sharedMesh;
                 if (mesh != null) line += ", mesh " + mesh.vertexCount + " vertices " + mesh.triangles.Length / 3 + " triangles";
                 LineRenderer? lr = go.GetComponent<LineRenderer>();
@@ -405,10 +411,12 @@ namespace Host
                 Material? m = go.GetComponent<Renderer>()?.sharedMaterial;
                 if (m != null)
                 {
-                    Color c = m.color;
-                    line += ", colour " + c.r.ToString("0.00", Inv) + " " + c.g.ToString("0.00", Inv) + " " + c.b.ToString("0.00", Inv);
+                    line += ", colour " + Rgb(m.color.r, m.color.g, m.color.b);
                     if (m.mainTexture != null) line += ", texture " + m.mainTexture.width + "x" + m.mainTexture.height;
                 }
+                // The mod's meshes carry their colour and shading in the vertex colours: their mean.
+                Color[] vc = mesh != null ? mesh.colors : Array.Empty<Color>();
+                if (vc.Length > 0) line += ", vertex colour " + Rgb(vc.Average(c => c.r), vc.Average(c => c.g), vc.Average(c => c.b));
                 Say(line);
             }
         }
@@ -456,6 +464,9 @@ namespace Host
         {
             if (a.Length < count) throw new HostError(a[0] + " needs more words (try help)");
         }
+
+        private static string Rgb(float r, float g, float b) =>
+            r.ToString("0.00", Inv) + " " + g.ToString("0.00", Inv) + " " + b.ToString("0.00", Inv);
 
         private static string V(Vector3 v) =>
             "(" + v.x.ToString("0.00", Inv) + ", " + v.y.ToString("0.00", Inv) + ", " + v.z.ToString("0.00", Inv) + ")";
