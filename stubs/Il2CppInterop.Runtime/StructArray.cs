@@ -9,11 +9,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         private readonly T[] m_Items;
 
-        public Il2CppStructArray(long size)
-        {
-            m_Items = new T[size];
-        }
-
         public Il2CppStructArray(T[] arr)
         {
             m_Items = (T[])arr.Clone();

@@ -1,6 +1,6 @@
 // Stand-in only (not part of LabFusion): the server the host switches on. A session with the
-// local player (small id 0) and one other player (small id 1) whose head stands in front of the
-// local player. What is sent to the other clients comes back, from its bytes, as that player's
+// local player (small id 0) and one other player (small id 1) whose head, "Fusion player 1 head",
+// stands in front of the local player. What is sent to the other clients comes back, from its bytes, as that player's
 // message.
 using System;
 using LabFusion.Entities;
@@ -16,8 +16,6 @@ namespace LabFusion.Network
         public const byte OtherId = 1;
 
         public static bool On { get; private set; }
-        public static Transform? OtherHead { get; private set; }   // the host may move it
-        public static int PacketsSent;
         private static GameObject? otherObject;
 
         // localHead: the local player's head; the other player's head is made 2 m in front of it,
@@ -40,9 +38,8 @@ namespace LabFusion.Network
             head.position = pos;
             head.rotation = Quaternion.LookRotation(-fwd, Vector3.up);
             otherObject = go;
-            OtherHead = head;
-            NetworkPlayerManager.Players[LocalId] = new NetworkPlayer(LocalId, true, localHead);
-            NetworkPlayerManager.Players[OtherId] = new NetworkPlayer(OtherId, false, head);
+            NetworkPlayerManager.Players[LocalId] = new NetworkPlayer(true, localHead);
+            NetworkPlayerManager.Players[OtherId] = new NetworkPlayer(false, head);
             On = true;
         }
 
@@ -52,14 +49,12 @@ namespace LabFusion.Network
             NetworkPlayerManager.Players.Clear();
             if (otherObject != null) UnityEngine.Object.Destroy(otherObject);
             otherObject = null;
-            OtherHead = null;
         }
 
-        // A relayed message: counted, then handed to the handler named by its tag on each
-        // receiving side. The other player echoes what it receives.
+        // A relayed message: handed to the handler named by its tag on each receiving side.
+        // The other player echoes what it receives.
         internal static void Send(byte[] frame, RelayType type)
         {
-            PacketsSent++;
             if (type == RelayType.ToServer || type == RelayType.ToClients) Deliver(frame, LocalId);
             if (type == RelayType.ToClients || type == RelayType.ToOtherClients) Deliver(frame, OtherId);
         }

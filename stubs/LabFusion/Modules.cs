@@ -18,15 +18,14 @@ namespace LabFusion.SDK.Modules
 
     public static class ModuleManager
     {
-        // The registered modules, for the host to show.
-        public static readonly List<Module> Modules = new List<Module>();
+        private static readonly List<Module> modules = new List<Module>();
 
         public static void RegisterModule<T>() where T : Module, new()
         {
-            foreach (var m in Modules)
+            foreach (var m in modules)
                 if (m.GetType() == typeof(T)) return;
             var module = new T();
-            Modules.Add(module);
+            modules.Add(module);
             module.Registered();
         }
     }

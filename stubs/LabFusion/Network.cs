@@ -13,12 +13,11 @@ namespace LabFusion.Network
     public struct MessageRoute
     {
         public RelayType Type;
-        public NetworkChannel Channel;
 
+        // The channel matters to a real network only: every message arrives here.
         public MessageRoute(RelayType type, NetworkChannel channel)
         {
             Type = type;
-            Channel = channel;
         }
     }
 

@@ -23,15 +23,13 @@ namespace LabFusion.Entities
 
     public sealed class NetworkPlayer
     {
-        public byte SmallId { get; }
         public NetworkEntity NetworkEntity { get; }
         public RigRefs RigRefs { get; }
         public bool HasRig => RigRefs.Head != null;
-        public bool IsHidden { get; set; }   // the host may hide the player
+        public bool IsHidden => false;   // no player of the loopback is hidden
 
-        public NetworkPlayer(byte smallId, bool isOwner, Transform? head)
+        public NetworkPlayer(bool isOwner, Transform? head)
         {
-            SmallId = smallId;
             NetworkEntity = new NetworkEntity(isOwner);
             RigRefs = new RigRefs(head);
         }

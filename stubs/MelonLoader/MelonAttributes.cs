@@ -25,13 +25,7 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer, string name)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
+        // The loader's game check is not played here, so the names are not kept.
+        public MelonGameAttribute(string developer, string name) { }
     }
 }

@@ -20,11 +20,11 @@ namespace MelonLoader
         private static string FilePath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         // A category asked for twice is the same category.
-        public static MelonPreferences_Category CreateCategory(string identifier, string? display_name = null)
+        public static MelonPreferences_Category CreateCategory(string identifier)
         {
             foreach (MelonPreferences_Category c in categories)
                 if (c.Identifier == identifier) return c;
-            var category = new MelonPreferences_Category(identifier, display_name ?? identifier);
+            var category = new MelonPreferences_Category(identifier);
             categories.Add(category);
             return category;
         }
@@ -85,18 +85,15 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         // An entry asked for twice is the same entry; its value comes from the file when stored there.
-        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value,
-            string? display_name = null, string? description = null)
+        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
         {
             foreach (MelonPreferences_Entry e in Entries)
             {
@@ -104,7 +101,7 @@ namespace MelonLoader
                 if (e is MelonPreferences_Entry<T> same) return same;
                 throw new InvalidOperationException("Entry " + Identifier + "." + identifier + " already exists with another type.");
             }
-            var entry = new MelonPreferences_Entry<T>(this, identifier, display_name ?? identifier, description, default_value);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             string? stored = MelonPreferences.Stored(Identifier, identifier);
             if (stored != null && MelonPreferences_Entry<T>.TryParse(stored, out T value)) entry.Value = value;
             Entries.Add(entry);
@@ -114,18 +111,12 @@ namespace MelonLoader
 
     public abstract class MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, string displayName, string? description)
+        internal MelonPreferences_Entry(string identifier)
         {
-            Category = category;
             Identifier = identifier;
-            DisplayName = displayName;
-            Description = description;
         }
 
-        public MelonPreferences_Category Category { get; }
         public string Identifier { get; }
-        public string DisplayName { get; }
-        public string? Description { get; }
 
         // The value as it is written into the file.
         internal abstract string ValueText();
@@ -133,15 +124,14 @@ namespace MelonLoader
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, string displayName,
-            string? description, T defaultValue) : base(category, identifier, displayName, description)
+        internal MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier)
         {
             DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; set; }
+        public T DefaultValue { get; }
 
         public void ResetToDefault() => Value = DefaultValue;
 

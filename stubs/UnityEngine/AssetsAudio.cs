@@ -9,31 +9,24 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         private readonly float[] m_Data;
+        private readonly int m_Channels;
 
-        private AudioClip(string name, int lengthSamples, int channels, int frequency)
+        private AudioClip(string name, int lengthSamples, int channels)
         {
             this.name = name;
-            samples = lengthSamples;
-            this.channels = channels;
-            this.frequency = frequency;
+            m_Channels = channels;
             m_Data = new float[lengthSamples * channels];
         }
 
-        // Sample frames per channel.
-        public int samples { get; }
-        public int channels { get; }
-        public int frequency { get; }
-        public float length => (float)samples / frequency;
-
         // Streamed clips fill themselves through a callback the mod never gives, so stream changes nothing here.
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip(name, lengthSamples, channels, frequency);
+            new AudioClip(name, lengthSamples, channels);
 
         // Writes from frame offsetSamples on; data past the end wraps to the start, as in Unity.
         public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
         {
             if (m_Data.Length == 0) return false;
-            int start = offsetSamples * channels;
+            int start = offsetSamples * m_Channels;
             for (int i = 0; i < data.Length; i++)
                 m_Data[(start + i) % m_Data.Length] = data[i];
             return true;

@@ -36,8 +36,6 @@ namespace UnityEngine
         // Coordinates outside the texture wrap or clamp by wrapMode, as in Unity.
         public void SetPixel(int x, int y, Color color) => m_Pixels[Index(x, y)] = ToRgba32(color);
 
-        public Color GetPixel(int x, int y) => m_Pixels[Index(x, y)];
-
         // Sends the pixels to the graphics card: nothing to do without one.
         public void Apply() { }
 

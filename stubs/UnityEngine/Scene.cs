@@ -1,7 +1,7 @@
 // Stand-in for Unity's scene objects: UnityEngine.Object (named, destroyable; a destroyed object
 // compares equal to null), Component and GameObject (components, children, active state).
-// Destroy acts at once rather than at the end of the frame. GameObject.Live, KeptOnLoad and
-// UnloadLevel are for the host: the live objects and the level unload.
+// Destroy acts at once rather than at the end of the frame. GameObject.Live and UnloadLevel are
+// for the host: the live objects and the level unload.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -209,9 +209,6 @@ namespace UnityEngine
 
         // For the host: every GameObject not yet destroyed, in the order they were made.
         public static IReadOnlyList<GameObject> Live => s_Live;
-
-        // For the host: whether the object's root was kept with DontDestroyOnLoad.
-        public bool KeptOnLoad => transform.root.gameObject.m_KeptOnLoad;
 
         // For the host at a level change: destroys every root object not kept, with its children.
         // Returns how many root objects went.

@@ -1,5 +1,5 @@
-// Stand-in for Unity's physics queries and bodies: Collider, BoxCollider, SphereCollider (exact
-// ray tests against the shape under its transform, world bounds), RaycastHit, Physics (rays over
+// Stand-in for Unity's physics queries and bodies: Collider, BoxCollider (exact ray tests
+// against the box under its transform, world bounds), RaycastHit, Physics (rays over
 // the enabled colliders of active objects; layer masks are not kept) and Rigidbody (velocity
 // changed by forces by ForceMode). There is no solver: Physics.Simulate only moves free bodies by
 // their velocities and gravity, for a host that wants things to fall and swing.
@@ -28,7 +28,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider? collider => m_Collider;
-        public Rigidbody? rigidbody => m_Collider is null ? null : m_Collider.attachedRigidbody;
         public Transform? transform => m_Collider is null ? null : m_Collider.transform;
     }
 
@@ -148,47 +147,6 @@ namespace UnityEngine
         }
 
         private static float Get(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        // Unity scales the radius by the largest axis of the lossy scale.
-        private float WorldRadius
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return Math.Abs(radius) * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            }
-        }
-
-        internal override Bounds ShapeBounds()
-        {
-            float r = WorldRadius;
-            return new Bounds(transform.TransformPoint(center), new Vector3(r, r, r) * 2f);
-        }
-
-        internal override bool CastShape(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
-        {
-            distance = 0f;
-            normal = Vector3.zero;
-            Vector3 c = transform.TransformPoint(center);
-            float r = WorldRadius;
-            Vector3 m = origin - c;
-            float cc = Vector3.Dot(m, m) - r * r;
-            if (cc < 0f) return false;   // starts inside
-            float b = Vector3.Dot(m, direction);
-            float disc = b * b - cc;
-            if (disc < 0f) return false;
-            float t = -b - (float)Math.Sqrt(disc);
-            if (t < 0f) return false;   // behind
-            distance = t;
-            normal = (origin + direction * t - c).normalized;
-            return true;
-        }
     }
 
     public static class Physics

@@ -50,10 +50,10 @@ namespace SlingMod.Tests
             try
             {
                 Play.Fresh("spawn NetGun", "grab right NetGun", Attach, "set " + Fusion + "Show my straps to other players on", "fusion on", "frames 10");
-                int sent = Loopback.PacketsSent;
+                int sent = FusionLink.Sent;
                 Play.Run("frames 90");
-                Assert.InRange(Loopback.PacketsSent - sent, 7, 9);
-                Vector3 other = Loopback.OtherHead!.position;
+                Assert.InRange(FusionLink.Sent - sent, 7, 8);   // every 12th frame at 90 a second
+                Vector3 other = GameObject.Live.Single(g => g != null && g.name == "Fusion player 1 head").transform.position;
                 Assert.Contains(GameObject.Live, g => g != null && g.name == "SlingStrapFitA" && Vector3.Distance(g.transform.position, other) < 1f);
 
                 string seen = Play.Run("press " + Fusion + "Fusion link: tell me what is going on");
@@ -117,7 +117,10 @@ namespace SlingMod.Tests
             finally { Play.Run("fusion off", "load"); }
             Assert.True(StrapManager.Count == 0 && TapeTool.TotalWraps == 0 && !FittingRoom.On && RemoteStraps.Count == 0);
             Assert.DoesNotContain("Cleaned up", seen);   // what was in use was closed by its own code, not swept
-            Assert.DoesNotContain(GameObject.Live, g => g != null && g.name.StartsWith("Sling") && !g.name.StartsWith("SlingMount") && !g.KeptOnLoad);
+            // What the mod keeps from level to level: the body mounts, and its lasers, dots and tape preview, hidden.
+            Assert.All(GameObject.Live.Where(g => g != null && g.name.StartsWith("Sling") && !g.name.StartsWith("SlingMount")), g =>
+                Assert.Matches(@"^Sling(Laser|Cursor|RearMark|TapeBeam|TapeCursor|TapePreview|SpotHint\d+|GrabHint\d|Mark\d+|SwapHint) \(hidden\)$",
+                    g.name + (g.activeSelf ? "" : " (hidden)")));
         }
 
         [Fact]
