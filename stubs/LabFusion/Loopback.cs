@@ -1,7 +1,7 @@
 // Stand-in only (not part of LabFusion): the server the host switches on. A session with the
 // local player (small id 0) and one other player (small id 1) whose head, "Fusion player 1 head",
-// stands in front of the local player. What is sent to the other clients comes back, from its bytes, as that player's
-// message.
+// stands in front of the local player. What is sent to the other clients comes back, from its
+// bytes, as that player's message.
 using System;
 using LabFusion.Entities;
 using LabFusion.Network.Serialization;
