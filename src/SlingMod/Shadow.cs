@@ -109,7 +109,7 @@ namespace SlingMod
                     + Vector3.up * X3.y;
                 Vector3 rad = X * (xp / kx2) + Y * (yp / ky2);
                 rad = rad.sqrMagnitude < 1e-10f ? X : rad.normalized;
-                Vector3 tan = pts[Mathf.Min(ri + 1, have - 1)] - pts[Mathf.Max(ri - 1, 0)];
+                Vector3 tan = pts[Mathf.Min(ri + 1, have - 1)] - pts[Mathf.Clamp(ri - 1, 0, have - 1)];
                 tan -= rad * Vector3.Dot(tan, rad);
                 tan = tan.sqrMagnitude < 1e-8f ? Vector3.up : tan.normalized;
                 Vector3 up = Vector3.Cross(rad, tan).normalized;

@@ -103,6 +103,20 @@ namespace SlingMod.Tests
         }
 
         [Fact]
+        public void TheBodyShadowTakesAPathShorterThanItWasMadeFor()
+        {
+            Play.Fresh("frames 10");
+            var shadow = new BodyShadow(8);
+            try
+            {
+                // Four points down the right side of the body, on the shaded ellipse below the head.
+                shadow.Update(Enumerable.Range(0, 4).Select(i => new Vector3(0.1975f, 1.3f - 0.05f * i, 0f)).ToArray(), 0.04f);
+                Assert.Contains(GameObject.Live, g => g != null && g.name == "SlingBodyShadow" && g.activeSelf);
+            }
+            finally { shadow.Destroy(); }
+        }
+
+        [Fact]
         public void LengthButtonsChangeTheRestLength()
         {
             Play.Fresh("spawn StrapJobLength", "grab right StrapJobLength", "press Sling/Attach strap to last held item", "frames 120");
