@@ -104,13 +104,13 @@ internal sealed class MeshData
         MeshData m = new MeshData();
         for (int i = 0; i <= segments; i++)
         {
-            float est = (float)i / segments * Mathf.PI * 2f;
-            Vector3 outward = new Vector3(Mathf.Cos(est), Mathf.Sin(est), 0);
+            float majorAng = (float)i / segments * Mathf.PI * 2f;
+            Vector3 outward = new Vector3(Mathf.Cos(majorAng), Mathf.Sin(majorAng), 0);
             Vector3 circleCenter = outward * major;
             for (int j = 0; j <= sides; j++)
             {
-                float mst = (float)j / sides * Mathf.PI * 2f;
-                Vector3 normal = outward * Mathf.Cos(mst) + Vector3.forward * Mathf.Sin(mst);
+                float minorAng = (float)j / sides * Mathf.PI * 2f;
+                Vector3 normal = outward * Mathf.Cos(minorAng) + Vector3.forward * Mathf.Sin(minorAng);
                 float lit = Shade(normal);
                 m.Add(circleCenter + normal * minor, new Vector2((float)i / segments, (float)j / sides),
                     new Color(baseColor.r * lit, baseColor.g * lit, baseColor.b * lit, 1f));
@@ -136,8 +136,8 @@ internal sealed class MeshData
         Vector3 normal0 = Vector3.Cross(axisA, axisB).normalized;
         for (int i = 0; i < segs; i++)
         {
-            float est = (float)i / segs * Mathf.PI * 2f;
-            float cs = Mathf.Cos(est), sn = Mathf.Sin(est);
+            float ellipseAng = (float)i / segs * Mathf.PI * 2f;
+            float cs = Mathf.Cos(ellipseAng), sn = Mathf.Sin(ellipseAng);
             Vector3 ringCenter = axisA * (a * cs) + axisB * (b * sn);
             // The radius of an ellipse is not the distance from its middle to
             // its rim, so a wire around it cannot be a growing cross-section.
@@ -145,8 +145,8 @@ internal sealed class MeshData
             Vector3 outward = (axisA * (cs / a) + axisB * (sn / b)).normalized;
             for (int j = 0; j < sides; j++)
             {
-                float mst = (float)j / sides * Mathf.PI * 2f;
-                Vector3 normal = outward * Mathf.Cos(mst) + normal0 * Mathf.Sin(mst);
+                float wireAng = (float)j / sides * Mathf.PI * 2f;
+                Vector3 normal = outward * Mathf.Cos(wireAng) + normal0 * Mathf.Sin(wireAng);
                 float lit = 0.45f + 0.55f * Mathf.Clamp01(Vector3.Dot(normal, light) * 0.5f + 0.5f);
                 int idx = start + i * sides + j;
                 v[idx] = center + ringCenter + normal * wire;
@@ -189,8 +189,8 @@ internal sealed class MeshData
         int start = V.Count;
         for (int i = 0; i < sides; i++)
         {
-            float r = (float)i / sides * Mathf.PI * 2f;
-            Vector3 outward = new Vector3(Mathf.Cos(r), 0, Mathf.Sin(r));
+            float ang = (float)i / sides * Mathf.PI * 2f;
+            Vector3 outward = new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang));
             float lit = Shade(outward) * (i % 2 == 0 ? 1f : 0.8f);
             Color col = new Color(baseColor.r * lit, baseColor.g * lit, baseColor.b * lit, 1);
             Add(new Vector3(outward.x * topR, topY, outward.z * topR), new Vector2((float)i / sides, 1), col);

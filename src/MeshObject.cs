@@ -71,10 +71,10 @@ internal static class MeshObject
             MeshFilter mf = g.GetComponent<MeshFilter>();
             MeshRenderer mr = g.GetComponent<MeshRenderer>();
             Mesh m = mf != null ? mf.sharedMesh : null;
-            Material m0 = mr != null ? mr.sharedMaterial : null;
+            Material mat = mr != null ? mr.sharedMaterial : null;
             UnityEngine.Object.Destroy(g);
             if (m != null) UnityEngine.Object.Destroy(m);
-            if (m0 != null) UnityEngine.Object.Destroy(m0);
+            if (mat != null) UnityEngine.Object.Destroy(mat);
             made.RemoveAt(i);
             destroyed++;
         }

@@ -90,7 +90,7 @@ internal static class Mounts
     /// so it clears the body instead of sinking into it.</summary>
     public static Vector3 RingPoint(WearSlot slot, bool hip)
     {
-        return (hip ? WearPoints.HipAnchor(slot) : WearPoints.Anchor(slot)) + Normal(slot, hip) * 0.0095f;
+        return (hip ? WearPoints.HipAnchor(slot) : WearPoints.Anchor(slot)) + Normal(slot, hip) * Parts.MountRingZ;
     }
 
     private static void Frame(WearSlot slot, bool hip, out Vector3 pos, out Quaternion rot)
@@ -123,7 +123,7 @@ internal static class Mounts
     /// which is what turns "a grey dot" into "this is what it will look like".</summary>
     public static void SetFinish(int finish)
     {
-        finishHint = Mathf.Clamp(finish, 0, 11);
+        finishHint = Mathf.Clamp(finish, 0, Finishes.Count - 1);
     }
 
     public static void Update(float dt, bool holding, Vector3 handPos, int skip = -1)

@@ -1,5 +1,4 @@
 using System;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace SlingMod
@@ -58,8 +57,7 @@ namespace SlingMod
             mesh.MarkDynamic();
             md.Fill(mesh);
             mat.renderQueue = 2998;
-            MeshRenderer mr;
-            go = MeshObject.Create("SlingBodyShadow", mesh, mat, out mr);
+            go = MeshObject.Create("SlingBodyShadow", mesh, mat, out MeshRenderer _);
             go.SetActive(false);
         }
 
@@ -79,7 +77,7 @@ namespace SlingMod
             float bs = Mathf.Max(0.3f, SlingSettings.BodySize.Value);
             float A = 0.19f * bs + 0.0075f;
             float B = 0.115f * bs + 0.0075f;
-            float floor = -0.24f * bs, ceil = -0.98f * bs;
+            float topY = -0.24f * bs, bottomY = -0.98f * bs;
             Vector3 O = BodyFrame.Origin, X = BodyFrame.Right, Y = BodyFrame.Forward;
             // Half the strap width plus a margin.
             float hw = strapWidth * 0.5f + 0.012f;
@@ -87,26 +85,26 @@ namespace SlingMod
             bool any = false;
             for (int ri = 0; ri < n; ri++)
             {
-                Vector3 X3 = pts[Mathf.Min(ri, have - 1)] - O;
-                float xp = Vector3.Dot(X3, X), yp = Vector3.Dot(X3, Y);
+                Vector3 rel = pts[Mathf.Min(ri, have - 1)] - O;
+                float xp = Vector3.Dot(rel, X), yp = Vector3.Dot(rel, Y);
                 float kx2 = A * A, ky2 = B * B;
                 float e = Mathf.Sqrt(xp * xp / kx2 + yp * yp / ky2);
 
                 float w = 0f;
-                if (X3.y <= floor && X3.y >= ceil && e >= 0.85f)
+                if (rel.y <= topY && rel.y >= bottomY && e >= 0.85f)
                 {
                     // Fade the shading out as the path moves away from the body.
                     float h = (e - 1f) * 0.15f * bs;
                     w = Mathf.Clamp01(1f - Mathf.Max(0f, h) / Taper);
                     // Fade the shading out near the ends of the height range.
-                    float top = Mathf.Min(floor - X3.y, X3.y - ceil);
-                    w *= Mathf.Clamp01(top / 0.06f);
+                    float edgeDist = Mathf.Min(topY - rel.y, rel.y - bottomY);
+                    w *= Mathf.Clamp01(edgeDist / 0.06f);
                 }
 
                 float rr = Mathf.Max(e, 0.05f);
                 // Project the point onto the ellipse at its own height.
-                Vector3 norm = O + X * (xp / rr) + Y * (yp / rr)
-                    + Vector3.up * X3.y;
+                Vector3 onEllipse = O + X * (xp / rr) + Y * (yp / rr)
+                    + Vector3.up * rel.y;
                 Vector3 rad = X * (xp / kx2) + Y * (yp / ky2);
                 rad = rad.sqrMagnitude < 1e-10f ? X : rad.normalized;
                 Vector3 tan = pts[Mathf.Min(ri + 1, have - 1)] - pts[Mathf.Clamp(ri - 1, 0, have - 1)];
@@ -115,7 +113,7 @@ namespace SlingMod
                 Vector3 up = Vector3.Cross(rad, tan).normalized;
 
                 // Pushed slightly outward along the ellipse normal.
-                Vector3 ro = norm + rad * 0.0008f;
+                Vector3 ro = onEllipse + rad * 0.0008f;
                 for (int j = 0; j < Cols; j++)
                 {
                     verts[ri * Cols + j] = ro + up * (ColX[j] * hw);
@@ -129,8 +127,8 @@ namespace SlingMod
                 Hide();
                 return;
             }
-            mesh.vertices = (Il2CppStructArray<Vector3>)verts;
-            mesh.colors = (Il2CppStructArray<Color>)cols;
+            mesh.vertices = verts;
+            mesh.colors = cols;
             mesh.RecalculateBounds();
             if (!go.activeSelf) go.SetActive(true);
         }

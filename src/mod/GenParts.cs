@@ -426,9 +426,9 @@ internal static class Parts
         List<Vector3> pts = OpenLoop(RRect(0f, cy, hl, hw, cr, 8),
                                      p => p.x > 0f && p.y < cy - hl * 0.15f);
         Sweep(m, pts, false, ProfEllipse(0.0022f, 0.0016f, 12), metal, 1f, true);
-        float STZ = 0.0006f;
+        float gateZ = 0.0006f;
         // The spring gate runs down the open side, just in front of the hook's wire.
-        Sweep(m, new[] { new Vector3(hw, cy + hl * 0.55f, STZ), new Vector3(hw, cy - hl * 0.55f, STZ) },
+        Sweep(m, new[] { new Vector3(hw, cy + hl * 0.55f, gateZ), new Vector3(hw, cy - hl * 0.55f, gateZ) },
               false, ProfEllipse(0.0014f, 0.0013f, 8), metal, 1f, true);
         RBox(m, new Vector3(hw + 0.0006f, cy + hl * 0.05f, 0.002f), new Vector3(0.0044f, 0.008f, 0.0026f), 0.0008f, dark, 1f);
         for (int i = -1; i <= 1; i++)
@@ -468,7 +468,7 @@ internal static class Parts
         Sweep(m, new[]
         {
             new Vector3(cr * Mathf.Cos(ang0) - 0.0008f, cy + cr * Mathf.Sin(ang0) + 0.0012f, 0.0004f),
-            new Vector3(-cr + TagZ, cy + 0.0085f, 0.0004f),
+            new Vector3(-cr + 0.001f, cy + 0.0085f, 0.0004f),
         }, false, ProfEllipse(0.0009f, 0.0009f, 8), dark, 1f, true);
         reach = eyeCY;
         fitWidth = 0.020f;
@@ -481,10 +481,10 @@ internal static class Parts
                                       p => p.x > hw * 0.25f && p.y < cy - hl * 0.30f);
         Sweep(m, loop, false, ProfEllipse(0.0025f, 0.0021f, 14), metal, 1f, true);
         // Gate arm, just in front of the loop, ending beside the loop's tip.
-        float STZ = 0.0009f;
+        float gateZ = 0.0009f;
         Vector3 tip = loop[loop.Count - 1];
-        Vector3 shouldered = new Vector3(tip.x + 0.0016f, tip.y + 0.0006f, STZ);
-        Sweep(m, new[] { new Vector3(hw - 0.0004f, cy + hl * 0.55f, STZ), new Vector3(hw - 0.0004f, cy - hl * 0.66f, STZ), shouldered },
+        Vector3 shouldered = new Vector3(tip.x + 0.0016f, tip.y + 0.0006f, gateZ);
+        Sweep(m, new[] { new Vector3(hw - 0.0004f, cy + hl * 0.55f, gateZ), new Vector3(hw - 0.0004f, cy - hl * 0.66f, gateZ), shouldered },
               false, ProfEllipse(0.0016f, 0.0014f, 10), metal, 1f, true);
         Sphere(m, shouldered, 0.0024f, dark, 6, 12, Vector3.one);
         // Gate pivot pin and keeper nib on the spine.
@@ -526,7 +526,7 @@ internal static class Parts
         {
             case 1: AdjSlide(m, bandHalf, dark.Base); break;
             case 2: FrameAdj(m, bandHalf, PlasticBlack, 0.0045f, 0.0070f, 0.0165f, 0.0022f, 0.0013f); break;
-            case 3: FrameAdj(m, bandHalf, metal, 0.0040f, 0.0050f, 0.0165f, 0.0022f, TagZ); break;
+            case 3: FrameAdj(m, bandHalf, metal, 0.0040f, 0.0050f, 0.0165f, 0.0022f, 0.001f); break;
             case 4: AdjTongue(m, bandHalf, metal, dark, bandColor); break;
             case 5: AdjCordLock(m, metal); break;
         }
@@ -541,12 +541,12 @@ internal static class Parts
 
     private static void AdjSlide(MeshData b, float bandHalf, Color dark)
     {
-        float extY = bandHalf + 0.0060f;
-        b.AddBox(new Vector3(0f, 0.0080f, 0f), new Vector3(extY * 2f, 0.0045f, 0.0070f), dark);
-        b.AddBox(new Vector3(0f, -0.0080f, 0f), new Vector3(extY * 2f, 0.0045f, 0.0070f), dark);
-        b.AddBox(Vector3.zero, new Vector3(extY * 2f, 0.0036f, 0.0056f), dark);
-        b.AddBox(new Vector3(extY - 0.00225f, 0f, 0f), new Vector3(0.0045f, 0.0205f, 0.0070f), dark);
-        b.AddBox(new Vector3(-(extY - 0.00225f), 0f, 0f), new Vector3(0.0045f, 0.0205f, 0.0070f), dark);
+        float halfX = bandHalf + 0.0060f;
+        b.AddBox(new Vector3(0f, 0.0080f, 0f), new Vector3(halfX * 2f, 0.0045f, 0.0070f), dark);
+        b.AddBox(new Vector3(0f, -0.0080f, 0f), new Vector3(halfX * 2f, 0.0045f, 0.0070f), dark);
+        b.AddBox(Vector3.zero, new Vector3(halfX * 2f, 0.0036f, 0.0056f), dark);
+        b.AddBox(new Vector3(halfX - 0.00225f, 0f, 0f), new Vector3(0.0045f, 0.0205f, 0.0070f), dark);
+        b.AddBox(new Vector3(-(halfX - 0.00225f), 0f, 0f), new Vector3(0.0045f, 0.0205f, 0.0070f), dark);
     }
 
     /// A flat rounded frame around the band with a bar across its middle. Only the
@@ -569,12 +569,12 @@ internal static class Parts
               ProfRRect(bw * 0.5f, ds * 0.5f, 0.0013f, 3), metal, 1f, false);
         RBox(m, new Vector3(0f, -span * 0.20f, 0.0034f), new Vector3(0.0026f, span * 0.62f, 0.0022f), 0.0008f, dark, 1f);
         Dome(m, new Vector3(0f, span * 0.5f - 0.0002f, ds * 0.5f - 0.0002f), Vector3.forward, 0.0016f, 0.0008f, 12, metal);
-        float pullCY = span * 0.5f + 0.030f, topCY = bandHalf + 0.0035f;
-        Surf metalCol = new Surf(bandColor, 4, 0.5f);
-        RBox(m, new Vector3(0f, pullCY, 0.003f), new Vector3(2f * topCY, 0.007f, 0.0013f), 0.0004f, metalCol, 1f);
-        RBox(m, new Vector3(0f, pullCY, -0.003f), new Vector3(2f * topCY, 0.007f, 0.0013f), 0.0004f, metalCol, 1f);
-        RBox(m, new Vector3(-(bandHalf + 0.003f), pullCY, 0f), new Vector3(0.0013f, 0.007f, 0.007f), 0.0004f, metalCol, 1f);
-        RBox(m, new Vector3(bandHalf + 0.003f, pullCY, 0f), new Vector3(0.0013f, 0.007f, 0.007f), 0.0004f, metalCol, 1f);
+        float pullCY = span * 0.5f + 0.030f, keeperHalfWidth = bandHalf + 0.0035f;
+        Surf keeper = new Surf(bandColor, 4, 0.5f);
+        RBox(m, new Vector3(0f, pullCY, 0.003f), new Vector3(2f * keeperHalfWidth, 0.007f, 0.0013f), 0.0004f, keeper, 1f);
+        RBox(m, new Vector3(0f, pullCY, -0.003f), new Vector3(2f * keeperHalfWidth, 0.007f, 0.0013f), 0.0004f, keeper, 1f);
+        RBox(m, new Vector3(-(bandHalf + 0.003f), pullCY, 0f), new Vector3(0.0013f, 0.007f, 0.007f), 0.0004f, keeper, 1f);
+        RBox(m, new Vector3(bandHalf + 0.003f, pullCY, 0f), new Vector3(0.0013f, 0.007f, 0.007f), 0.0004f, keeper, 1f);
     }
 
     private static void AdjCordLock(MeshData m, Surf metal)
@@ -594,9 +594,9 @@ internal static class Parts
     /// plastic ring.
     public static void Charm(MeshData m, int charm)
     {
-        Surf plastic, plasticLight; Finishes.Get(0, out plastic, out plasticLight);
-        Surf gold, goldLight; Finishes.Get(2, out gold, out goldLight);
-        Surf chrome, chromeLight; Finishes.Get(3, out chrome, out chromeLight);
+        Surf plastic, plasticDark; Finishes.Get(0, out plastic, out plasticDark);
+        Surf gold, goldDark; Finishes.Get(2, out gold, out goldDark);
+        Surf chrome, chromeDark; Finishes.Get(3, out chrome, out chromeDark);
         float[] prof = ProfEllipse(0.0011f, 0.0011f, 8);
         if (charm == 1)
         {
@@ -608,7 +608,7 @@ internal static class Parts
             Surf orange = new Surf(new Color(0.95f, 0.45f, 0.05f), 5, 0.3f);
             Sweep(m, EllipsePath(0f, -0.0040f, 0.0050f, 0.0070f, 18), true, prof, plastic, 1f, false);
             Sweep(m, EllipsePath(0f, -0.0340f, 0.0135f, 0.0260f, 28), true, ProfEllipse(0.0026f, 0.0024f, 10), orange, 1f, false);
-            RBox(m, new Vector3(0.0135f, -0.0340f, 0f), new Vector3(0.005f, 0.022f, 0.005f), 0.0012f, plasticLight, 1f);
+            RBox(m, new Vector3(0.0135f, -0.0340f, 0f), new Vector3(0.005f, 0.022f, 0.005f), 0.0012f, plasticDark, 1f);
         }
         else if (charm == 3)
         {
@@ -626,7 +626,7 @@ internal static class Parts
             Surf dough = new Surf(new Color(0.78f, 0.45f, 0.24f), 2, 0.3f);
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             Barrel(m, new Vector3(0f, -0.0260f, 0f), Vector3.up, 0.0300f, 0.0048f, 0.0008f, 18, gold, 0f);
-            Barrel(m, new Vector3(0f, -0.0415f, 0f), Vector3.up, 0.0020f, 0.0056f, 0.0004f, 18, goldLight, 0f);
+            Barrel(m, new Vector3(0f, -0.0415f, 0f), Vector3.up, 0.0020f, 0.0056f, 0.0004f, 18, goldDark, 0f);
             Lathe(m, new Vector3(0f, 0f, 0f), Vector3.up, new float[]
             {
                 0.0046f, -0.0112f, 1f, 0f,    0.0046f, -0.0105f, 1f, 0f,
@@ -640,7 +640,7 @@ internal static class Parts
             Surf black = new Surf(new Color(0.05f, 0.05f, 0.05f), 1, 0.8f);
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             Sphere(m, new Vector3(0f, -0.0200f, 0f), 0.0125f, yellow, 8, 16, new Vector3(1f, 0.95f, 0.90f));
-            RBox(m, new Vector3(0f, -0.0335f, TagZ), new Vector3(0.012f, 0.0085f, 0.010f), 0.002f, yellow, 1f);
+            RBox(m, new Vector3(0f, -0.0335f, 0.001f), new Vector3(0.012f, 0.0085f, 0.010f), 0.002f, yellow, 1f);
             Sphere(m, new Vector3(-0.005f, -0.0195f, 0.0108f), 0.0034f, black, 5, 10, Vector3.one);
             Sphere(m, new Vector3(0.005f, -0.0195f, 0.0108f), 0.0034f, black, 5, 10, Vector3.one);
             RBox(m, new Vector3(0f, -0.0270f, 0.0112f), new Vector3(0.0022f, 0.0035f, 0.0012f), 0.0004f, black, 1f);
@@ -653,9 +653,9 @@ internal static class Parts
             Barrel(m, new Vector3(0f, -0.0215f, 0f), Vector3.forward, 0.0024f, 0.0135f, 0.0005f, 32, chrome, 0f);
             var ring = Circle(0f, -0.0215f, 0.0123f, 32);
             for (int i = 0; i < ring.Count; i++) ring[i] = new Vector3(ring[i].x, ring[i].y, 0.0013f);
-            Sweep(m, ring, true, ProfEllipse(0.001f, 0.0009f, 8), chromeLight, 1f, false);
-            RBox(m, new Vector3(0f, -0.0215f, 0.0016f), new Vector3(0.0030f, 0.012f, 0.0008f), 0.0002f, chromeLight, 1f);
-            RBox(m, new Vector3(0f, -0.0215f, 0.0016f), new Vector3(0.010f, 0.0030f, 0.0008f), 0.0002f, chromeLight, 1f);
+            Sweep(m, ring, true, ProfEllipse(0.001f, 0.0009f, 8), chromeDark, 1f, false);
+            RBox(m, new Vector3(0f, -0.0215f, 0.0016f), new Vector3(0.0030f, 0.012f, 0.0008f), 0.0002f, chromeDark, 1f);
+            RBox(m, new Vector3(0f, -0.0215f, 0.0016f), new Vector3(0.010f, 0.0030f, 0.0008f), 0.0002f, chromeDark, 1f);
         }
         else if (charm == 7)
         {
@@ -672,7 +672,7 @@ internal static class Parts
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             Barrel(m, new Vector3(-0.0030f, -0.0225f, 0f), Vector3.right, 0.0230f, 0.0072f, 0.0012f, 20, brass, 0f);
             Barrel(m, new Vector3(0.0125f, -0.0240f, 0f), Vector3.right, 0.0110f, 0.0046f, 0.0008f, 16, brass, 0f);
-            RBox(m, new Vector3(-0.0020f, -0.0150f, 0f), new Vector3(0.0090f, 0.0030f, 0.0070f), 0.0006f, plasticLight, 1f);
+            RBox(m, new Vector3(-0.0020f, -0.0150f, 0f), new Vector3(0.0090f, 0.0030f, 0.0070f), 0.0006f, plasticDark, 1f);
         }
         else if (charm == 9) // six tiers, each shifted further sideways
         {
@@ -682,9 +682,9 @@ internal static class Parts
             {
                 float h = 0.0082f, y = -0.0160f - tier * 0.0072f;
                 float ox = 0.0007f * tier * tier;
-                RBox(m, new Vector3(ox, y, 0f), new Vector3(0.0125f, h, MountRingZ), 0.0012f, alloy, 1f);
+                RBox(m, new Vector3(ox, y, 0f), new Vector3(0.0125f, h, 0.0095f), 0.0012f, alloy, 1f);
             }
-            RBox(m, new Vector3(0.0175f, -0.0610f, 0f), new Vector3(0.014f, 0.0030f, 0.0105f), 0.0008f, plasticLight, 1f);
+            RBox(m, new Vector3(0.0175f, -0.0610f, 0f), new Vector3(0.014f, 0.0030f, 0.0105f), 0.0008f, plasticDark, 1f);
             RBox(m, new Vector3(0f, -0.0105f, 0f), new Vector3(0.0105f, 0.0030f, 0.0105f), 0.0006f, plastic, 1f);
         }
         else if (charm == 10)
@@ -693,7 +693,7 @@ internal static class Parts
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             Sphere(m, new Vector3(0f, -0.0300f, 0f), 0.0125f, od, 8, 16, new Vector3(1f, 1.18f, 1f));
             Barrel(m, new Vector3(0f, -0.0125f, 0f), Vector3.up, 0.0090f, 0.0048f, 0.0008f, 14, plastic, 0f);
-            RBox(m, new Vector3(0.0075f, -0.0220f, 0f), new Vector3(0.0022f, 0.0230f, 0.0060f), 0.0006f, plasticLight, 1f);
+            RBox(m, new Vector3(0.0075f, -0.0220f, 0f), new Vector3(0.0022f, 0.0230f, 0.0060f), 0.0006f, plasticDark, 1f);
             Sweep(m, Circle(-0.0070f, -0.0105f, 0.0042f, 14), true, prof, plastic, 1f, false);
         }
         else if (charm == 11)
@@ -704,7 +704,7 @@ internal static class Parts
             Barrel(m, new Vector3(0f, -0.0300f, 0f), Vector3.up, 0.0420f, 0.0052f, 0.0007f, 18, dark, 0.05f);
             Barrel(m, new Vector3(0f, -0.0545f, 0f), Vector3.up, 0.0120f, 0.0076f, 0.0010f, 18, dark, 0f);
             Barrel(m, new Vector3(0f, -0.0608f, 0f), Vector3.up, 0.0012f, 0.0062f, 0.0003f, 18, cream, 0f);
-            RBox(m, new Vector3(0f, -0.0220f, 0.0055f), new Vector3(0.0034f, 0.0070f, 0.0020f), 0.0006f, plasticLight, 1f);
+            RBox(m, new Vector3(0f, -0.0220f, 0.0055f), new Vector3(0.0034f, 0.0070f, 0.0020f), 0.0006f, plasticDark, 1f);
         }
         else if (charm == 12)
         {
@@ -716,53 +716,53 @@ internal static class Parts
                 0.0112f, -0.0330f, 0.99f, 0.10f, 0.0120f, -0.0345f, 0.7f, -0.7f,
                 0.0105f, -0.0345f, 0f, -1f,
             }, 20, gold, 0f, 1f);
-            Sphere(m, new Vector3(0f, -0.0345f, 0f), 0.0034f, goldLight, 6, 12, Vector3.one);
+            Sphere(m, new Vector3(0f, -0.0345f, 0f), 0.0034f, goldDark, 6, 12, Vector3.one);
         }
         else if (charm == 13)
         {
             Surf cream = new Surf(new Color(0.9f, 0.86f, 0.74f), 3, 0.8f);
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             Plate(m, EllipsePath(0f, -0.0340f, 0.0085f, 0.0265f, 28), -0.0006f, 0.0006f, 0.0003f, cream);
-            RBox(m, new Vector3(0f, -0.0340f, 0.0009f), new Vector3(0.001f, 0.056f, 0.0008f), 0.0002f, plasticLight, 1f);
+            RBox(m, new Vector3(0f, -0.0340f, 0.0009f), new Vector3(0.001f, 0.056f, 0.0008f), 0.0002f, plasticDark, 1f);
             Sphere(m, new Vector3(0f, -0.0105f, 0f), 0.0028f, gold, 6, 12, Vector3.one);
         }
         else if (charm == 14)
         {
             Surf white = new Surf(new Color(0.92f, 0.92f, 0.88f), 1, 0.6f);
-            Surf monster = new Surf(new Color(0.85f, 0.10f, 0.08f), 5, 0.4f);
-            Surf charmEye = new Surf(new Color(0.08f, 0.08f, 0.08f), 1, 0.8f);
+            Surf needleRed = new Surf(new Color(0.85f, 0.10f, 0.08f), 5, 0.4f);
+            Surf tick = new Surf(new Color(0.08f, 0.08f, 0.08f), 1, 0.8f);
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             Barrel(m, new Vector3(0f, -0.0260f, 0f), Vector3.forward, 0.0070f, 0.0150f, 0.0008f, 32, gold, 0f);
             Barrel(m, new Vector3(0f, -0.0260f, 0.0036f), Vector3.forward, 0.0008f, 0.0128f, 0.0002f, 32, white, 0f);
-            RBox(m, new Vector3(0f, -0.0213f, 0.0046f), new Vector3(0.0018f, 0.0094f, 0.0006f), 0.0002f, monster, 1f);
+            RBox(m, new Vector3(0f, -0.0213f, 0.0046f), new Vector3(0.0018f, 0.0094f, 0.0006f), 0.0002f, needleRed, 1f);
             RBox(m, new Vector3(0f, -0.0307f, 0.0046f), new Vector3(0.0018f, 0.0094f, 0.0006f), 0.0002f, white, 1f);
-            RBox(m, new Vector3(0f, -0.0150f, 0.0042f), new Vector3(0.0012f, 0.0030f, 0.0004f), 0.0001f, charmEye, 1f);
-            RBox(m, new Vector3(0f, -0.0370f, 0.0042f), new Vector3(0.0012f, 0.0030f, 0.0004f), 0.0001f, charmEye, 1f);
-            RBox(m, new Vector3(0.0105f, -0.0260f, 0.0042f), new Vector3(0.0030f, 0.0012f, 0.0004f), 0.0001f, charmEye, 1f);
-            RBox(m, new Vector3(-0.0105f, -0.0260f, 0.0042f), new Vector3(0.0030f, 0.0012f, 0.0004f), 0.0001f, charmEye, 1f);
+            RBox(m, new Vector3(0f, -0.0150f, 0.0042f), new Vector3(0.0012f, 0.0030f, 0.0004f), 0.0001f, tick, 1f);
+            RBox(m, new Vector3(0f, -0.0370f, 0.0042f), new Vector3(0.0012f, 0.0030f, 0.0004f), 0.0001f, tick, 1f);
+            RBox(m, new Vector3(0.0105f, -0.0260f, 0.0042f), new Vector3(0.0030f, 0.0012f, 0.0004f), 0.0001f, tick, 1f);
+            RBox(m, new Vector3(-0.0105f, -0.0260f, 0.0042f), new Vector3(0.0030f, 0.0012f, 0.0004f), 0.0001f, tick, 1f);
         }
         else if (charm == 15)
         {
-            Surf doorLit = new Surf(new Color(0.35f, 1.0f, 0.25f), 6, 0.0f);
+            Surf glow = new Surf(new Color(0.35f, 1.0f, 0.25f), 6, 0.0f);
             Surf ring = new Surf(new Color(0.9f, 0.92f, 0.9f), 1, 0.6f);
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
-            Barrel(m, new Vector3(0f, -0.0350f, 0f), Vector3.up, 0.0500f, 0.0042f, 0.0008f, 14, doorLit, 0f);
+            Barrel(m, new Vector3(0f, -0.0350f, 0f), Vector3.up, 0.0500f, 0.0042f, 0.0008f, 14, glow, 0f);
             Barrel(m, new Vector3(0f, -0.0105f, 0f), Vector3.up, 0.0030f, 0.0046f, 0.0004f, 14, ring, 0f);
             Barrel(m, new Vector3(0f, -0.0595f, 0f), Vector3.up, 0.0030f, 0.0046f, 0.0004f, 14, ring, 0f);
         }
         else if (charm == 16)
         {
-            Surf trollDark = new Surf(new Color(1.0f, 0.82f, 0.1f), 5, 0.3f);
+            Surf trollBody = new Surf(new Color(1.0f, 0.82f, 0.1f), 5, 0.3f);
             Surf trollBelly = new Surf(new Color(0.96f, 0.48f, 0.06f), 5, 0.35f);
-            Surf trandBrown = new Surf(new Color(TagHeight, TagHeight, TagHeight), 5, 0.2f);
+            Surf trollEye = new Surf(new Color(0.04f, 0.04f, 0.04f), 5, 0.2f);
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
-            Sphere(m, new Vector3(0f, -0.0300f, -0.001f), 0.0115f, trollDark, 8, 16, new Vector3(1f, 0.85f, 1.25f));
-            Sphere(m, new Vector3(0f, -0.0165f, 0.0040f), 0.0072f, trollDark, 7, 14, Vector3.one);
+            Sphere(m, new Vector3(0f, -0.0300f, -0.001f), 0.0115f, trollBody, 8, 16, new Vector3(1f, 0.85f, 1.25f));
+            Sphere(m, new Vector3(0f, -0.0165f, 0.0040f), 0.0072f, trollBody, 7, 14, Vector3.one);
             RBox(m, new Vector3(0f, -0.0180f, 0.0122f), new Vector3(0.0088f, 0.0030f, 0.0050f), 0.0010f, trollBelly, 1f);
-            Sphere(m, new Vector3(-0.0036f, -0.0150f, 0.0098f), 0.0014f, trandBrown, 4, 8, Vector3.one);
-            Sphere(m, new Vector3(0.0036f, -0.0150f, 0.0098f), 0.0014f, trandBrown, 4, 8, Vector3.one);
-            Sphere(m, new Vector3(-0.0105f, -0.0295f, -0.002f), 0.0062f, trollDark, 5, 10, new Vector3(0.5f, 0.8f, 1.3f));
-            Sphere(m, new Vector3(0.0105f, -0.0295f, -0.002f), 0.0062f, trollDark, 5, 10, new Vector3(0.5f, 0.8f, 1.3f));
+            Sphere(m, new Vector3(-0.0036f, -0.0150f, 0.0098f), 0.0014f, trollEye, 4, 8, Vector3.one);
+            Sphere(m, new Vector3(0.0036f, -0.0150f, 0.0098f), 0.0014f, trollEye, 4, 8, Vector3.one);
+            Sphere(m, new Vector3(-0.0105f, -0.0295f, -0.002f), 0.0062f, trollBody, 5, 10, new Vector3(0.5f, 0.8f, 1.3f));
+            Sphere(m, new Vector3(0.0105f, -0.0295f, -0.002f), 0.0062f, trollBody, 5, 10, new Vector3(0.5f, 0.8f, 1.3f));
         }
         else if (charm == 17) // dice
         {
@@ -784,9 +784,9 @@ internal static class Parts
         {
             Sweep(m, Circle(0f, -0.0040f, 0.0045f, 16), true, prof, plastic, 1f, false);
             RBox(m, new Vector3(0f, -0.0300f, 0f), new Vector3(0.022f, 0.036f, 0.009f), 0.0016f, gold, 1f);
-            RBox(m, new Vector3(0f, -0.0190f, 0f), new Vector3(0.0224f, 0.0008f, 0.0094f), 0.0003f, goldLight, 1f);
-            Barrel(m, new Vector3(0f, -0.0190f, -0.0046f), Vector3.right, 0.0180f, 0.0013f, 0.0003f, 10, goldLight, 0f);
-            RBox(m, new Vector3(0f, -0.0105f, 0f), new Vector3(0.0050f, 0.0040f, 0.0040f), 0.0008f, plasticLight, 1f);
+            RBox(m, new Vector3(0f, -0.0190f, 0f), new Vector3(0.0224f, 0.0008f, 0.0094f), 0.0003f, goldDark, 1f);
+            Barrel(m, new Vector3(0f, -0.0190f, -0.0046f), Vector3.right, 0.0180f, 0.0013f, 0.0003f, 10, goldDark, 0f);
+            RBox(m, new Vector3(0f, -0.0105f, 0f), new Vector3(0.0050f, 0.0040f, 0.0040f), 0.0008f, plasticDark, 1f);
         }
         else if (charm == 19)
         {
@@ -824,7 +824,7 @@ internal static class Parts
             RBox(m, new Vector3(0f, -0.0150f, 0f), new Vector3(0.012f, 0.020f, 0.0014f), 0.0003f, body, 1f);
             RBox(m, new Vector3(0f, -0.0150f, 0.0008f), new Vector3(0.0036f, 0.020f, 0.0004f), 0.0001f, stripe, 1f);
             Barrel(m, new Vector3(0f, -0.0350f, 0f), Vector3.forward, 0.0030f, 0.0120f, 0.0005f, 32, chrome, 0f);
-            Barrel(m, new Vector3(0f, -0.0350f, 0.0018f), Vector3.forward, 0.0008f, 0.0085f, 0.0003f, 28, chromeLight, 0f);
+            Barrel(m, new Vector3(0f, -0.0350f, 0.0018f), Vector3.forward, 0.0008f, 0.0085f, 0.0003f, 28, chromeDark, 0f);
             Sphere(m, new Vector3(0f, -0.0350f, 0.0024f), 0.0030f, chrome, 5, 10, new Vector3(1f, 1f, 0.5f));
         }
     }
@@ -855,11 +855,11 @@ internal static class Parts
             RBox(m, new Vector3(0f, 0.0000f, 0.0060f), new Vector3(0.030f, 0.0050f, 0.004f), 0.0014f, plastic, 1f);
             RBox(m, new Vector3(0f, 0.0250f, 0.0060f), new Vector3(0.030f, 0.0050f, 0.004f), 0.0014f, plastic, 1f);
             RBox(m, new Vector3(0f, 0.0125f, 0.0043f), new Vector3(0.0020f, 0.0420f, 0.0006f), 0.0003f, hole, 1f);
-            float[] p4 = ProfEllipse(0.0013f, 0.0012f, 8);
+            float[] ringProf = ProfEllipse(0.0013f, 0.0012f, 8);
             var h2 = Circle(0f, 0.0050f, 0.0050f, 16);
             SetZ(h2, MountRingZ);
-            Sweep(m, h2, true, p4, metal, 1f, false);
-            RBox(m, new Vector3(0f, TagZ, 0.0072f), new Vector3(0.010f, 0.006f, 0.003f), 0.0008f, plastic, 1f);
+            Sweep(m, h2, true, ringProf, metal, 1f, false);
+            RBox(m, new Vector3(0f, 0.001f, 0.0072f), new Vector3(0.010f, 0.006f, 0.003f), 0.0008f, plastic, 1f);
         }
         else
         {

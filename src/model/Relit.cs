@@ -78,12 +78,12 @@ internal sealed class Relit
         for (int i = 0; i < n; i++)
         {
             if (kind[i] == 0) continue;
-            Vector3 l = pos[i], b = nrm[i];
+            Vector3 l = pos[i], ln = nrm[i];
             float wpx = m00 * l.x + m01 * l.y + m02 * l.z + p.x, wpy = m10 * l.x + m11 * l.y + m12 * l.z + p.y, wpz = m20 * l.x + m21 * l.y + m22 * l.z + p.z;
-            float wnx = m00 * b.x + m01 * b.y + m02 * b.z, wny = m10 * b.x + m11 * b.y + m12 * b.z, wnz = m20 * b.x + m21 * b.y + m22 * b.z;
+            float wnx = m00 * ln.x + m01 * ln.y + m02 * ln.z, wny = m10 * ln.x + m11 * ln.y + m12 * ln.z, wnz = m20 * ln.x + m21 * ln.y + m22 * ln.z;
             Color col = baseCol[i];
-            Shading.Shade(kind[i], rough[i], wnx, wny, wnz, wpx, wpy, wpz, col.r, col.g, col.b, ao[i], out float r, out float g, out float b2);
-            cols[i] = new Color(r, g, b2, 1f);
+            Shading.Shade(kind[i], rough[i], wnx, wny, wnz, wpx, wpy, wpz, col.r, col.g, col.b, ao[i], out float r, out float g, out float b);
+            cols[i] = new Color(r, g, b, 1f);
         }
         mesh.colors = cols;
     }

@@ -136,19 +136,19 @@ internal static class Shading
         if (kind == 2)
         {
             // dielectric
-            float rim5 = 1f - rim, rimSq = rim5 * rim5, f = rimSq * rimSq * rim5 * (1f - rough * 0.8f);
+            float oneMinusRim = 1f - rim, rimSq = oneMinusRim * oneMinusRim, f = rimSq * rimSq * oneMinusRim * (1f - rough * 0.8f);
 
-            Env(rx, ry, rz, rough, out float er, out float eg, out float ebb);
+            Env(rx, ry, rz, rough, out float er, out float eg, out float eb);
             // Most of a dielectric is its own colour, and the specular grows only on
             // glancing angles, where a plastic really is a mirror.
-            float fR = 0.15f + 0.85f * rough;
+            float diffuseWeight = 0.15f + 0.85f * rough;
             float specR = br + (1f - br) * f, specG = bg + (1f - bg) * f, specB = bb + (1f - bb) * f;
             float litR = br * (skyR * 0.3f + key * 0.18f * 1f), litG = bg * (skyG * 0.3f + key * 0.18f * 0.96f), litB = bb * (skyB * 0.3f + key * 0.18f * 0.88f);
             float envGain = 0.92f - 0.3f * rough;
             float k = diff * Brightness;
-            r = (float)System.Math.Min(1.0, (litR * fR + specR * er * envGain) * k);
-            g = (float)System.Math.Min(1.0, (litG * fR + specG * eg * envGain) * k);
-            b = (float)System.Math.Min(1.0, (litB * fR + specB * ebb * envGain) * k); return;
+            r = (float)System.Math.Min(1.0, (litR * diffuseWeight + specR * er * envGain) * k);
+            g = (float)System.Math.Min(1.0, (litG * diffuseWeight + specG * eg * envGain) * k);
+            b = (float)System.Math.Min(1.0, (litB * diffuseWeight + specB * eb * envGain) * k); return;
         }
 
         // Diffuse from the sky, the sun and a little fill, then a highlight by kind.
@@ -159,14 +159,14 @@ internal static class Shading
         float litRd = br * dR, litGd = bg * dG, litBd = bb * dB;
         float hx = SunX + vx, hy = SunY + vy, hz = SunZ + vz;
         float hL = MathF.Sqrt(hx * hx + hy * hy + hz * hz);
-        float halNn = hL > 1e-6f ? Clamp01((nx * hx + ny * hy + nz * hz) / hL) : 0f;
+        float nDotH = hL > 1e-6f ? Clamp01((nx * hx + ny * hy + nz * hz) / hL) : 0f;
         float rim2 = 1f - rim;
         if (kind == 3)
         { float rim3 = rim2 * rim2 * rim2 * 0.16f; litRd += (br * 0.5f + 0.5f) * rim3; litGd += (bg * 0.5f + 0.5f) * rim3; litBd += (bb * 0.5f + 0.5f) * rim3; }
         else if (kind == 4)
         {
             // A brushed strip: a small highlight and a little sky tint at the rim.
-            float hn2 = halNn * halNn, hn4 = hn2 * hn2, hn8 = hn4 * hn4;
+            float hn2 = nDotH * nDotH, hn4 = hn2 * hn2, hn8 = hn4 * hn4;
             float peak = 0.12f * (hn8 * hn4 * hn2) * key;
             float a = ry * 0.5f + 0.5f;
             float tint = 0.05f * rim2 * rim2 * rim2;
@@ -177,7 +177,7 @@ internal static class Shading
         else if (kind == 5)
         {
             // A hard metal: a sharp highlight and some of the environment at the rim.
-            float sharp = 0.55f * MathF.Pow(halNn, 60f);
+            float sharp = 0.55f * MathF.Pow(nDotH, 60f);
             Env(rx, ry, rz, 0.2f, out float shR, out float shG, out float shB);
             float r4 = rim2 * rim2;
             float envHere = (0.04f + 0.5f * r4 * r4 * rim2) * 0.8f;
@@ -188,11 +188,11 @@ internal static class Shading
         else
         {
 
-            float halSp = 0.18f * MathF.Pow(halNn, 28f);
+            float spec = 0.18f * MathF.Pow(nDotH, 28f);
             Env(rx, ry, rz, 0.5f, out float shR, out float shG, out float shB);
-            litRd += halSp + shR * 0.03f;
-            litGd += halSp + shG * 0.03f;
-            litBd += halSp + shB * 0.03f;
+            litRd += spec + shR * 0.03f;
+            litGd += spec + shG * 0.03f;
+            litBd += spec + shB * 0.03f;
         }
 
         float k2 = (0.35f + 0.65f * ao) * Brightness;
@@ -225,10 +225,10 @@ internal static class Shading
             float whiteness = Clamp01((0.85f - Brightness) * 2.2f);
             if (whiteness <= 0f) return lit;
             float t = 0.92f * whiteness;
-            float hi = (float)System.Math.Min(1.0, accent.r * 1.15f + 0.05f);
+            float hiR = (float)System.Math.Min(1.0, accent.r * 1.15f + 0.05f);
             float hiG = (float)System.Math.Min(1.0, accent.g * 1.15f + 0.05f);
             float hiB = (float)System.Math.Min(1.0, accent.b * 1.15f + 0.05f);
-            return new Color(lit.r + (hi - lit.r) * t, lit.g + (hiG - lit.g) * t, lit.b + (hiB - lit.b) * t, 1f);
+            return new Color(lit.r + (hiR - lit.r) * t, lit.g + (hiG - lit.g) * t, lit.b + (hiB - lit.b) * t, 1f);
         }
         return lit;
     }
