@@ -181,9 +181,9 @@ namespace SlingMod
             float tilt = SlingSettings.LaserTilt.Value;
             if (Mathf.Abs(tilt) > 0.01f)
             {
-                Vector3 up = Vector3.Cross(Vector3.up, dir);
-                if (up.sqrMagnitude < 0.0001f) up = hand.right;
-                dir = (Quaternion.AngleAxis(-tilt, up.normalized) * dir).normalized;
+                Vector3 pitchAxis = Vector3.Cross(Vector3.up, dir);
+                if (pitchAxis.sqrMagnitude < 0.0001f) pitchAxis = hand.right;
+                dir = (Quaternion.AngleAxis(-tilt, pitchAxis.normalized) * dir).normalized;
             }
             return dir;
         }

@@ -24,13 +24,13 @@ namespace SlingMod
 
         Vector3 last;
         float lastTime;
-        bool has;
+        bool hasLast;
         Vector3 tilt, tiltVel;
 
         /// <summary>Returns the sling state to its hanging default.</summary>
         public void Reset()
         {
-            has = false;
+            hasLast = false;
             tilt = Vector3.zero;
             tiltVel = Vector3.zero;
         }
@@ -38,9 +38,9 @@ namespace SlingMod
         public Vector3 Step(Vector3 pivot, float gain, float limit)
         {
             float now = Time.time;
-            if (!has || (now - lastTime) > 0.25f)
+            if (!hasLast || (now - lastTime) > 0.25f)
             {
-                has = true; last = pivot; lastTime = now;
+                hasLast = true; last = pivot; lastTime = now;
                 tilt = Vector3.zero; tiltVel = Vector3.zero;
                 return tilt;
             }

@@ -1196,7 +1196,7 @@ internal sealed partial class Strap
     private int ResolveModel()
     {
         if (forceLine)
-            return 1;
+            return StrapKinds.Line;
         return StrapKinds.Clamp(ResolveLook().Model);
     }
 
@@ -1205,7 +1205,7 @@ internal sealed partial class Strap
         modelKind = ResolveModel();
         appliedTexture = -1;
         appliedVersion = -1;
-        if (modelKind != 1)
+        if (modelKind != StrapKinds.Line)
         {
             try
             {
@@ -1233,7 +1233,7 @@ internal sealed partial class Strap
     private void FallBackToLine(string what, Exception e)
     {
         forceLine = true;
-        modelKind = 1;
+        modelKind = StrapKinds.Line;
         if (model != null)
         {
             model.Destroy();
@@ -1289,7 +1289,7 @@ internal sealed partial class Strap
         if (Body == null)
             return;
         Look look = ResolveLook();
-        int kind = forceLine ? 1 : StrapKinds.Clamp(look.Model);
+        int kind = forceLine ? StrapKinds.Line : StrapKinds.Clamp(look.Model);
         if (modelKind != kind)
         {
             DestroyVisual();
@@ -1318,7 +1318,7 @@ internal sealed partial class Strap
         float thin = SlingSettings.StretchThin.Value ? Mathf.Clamp(1f / Mathf.Sqrt(Mathf.Max(1f, stretch)), 0.6f, 1f) : 1f;
         float width = SlingSettings.StrapWidth.Value;
 
-        if (modelKind != 1)
+        if (modelKind != StrapKinds.Line)
         {
             int wear = Finishes.Wear;
             Finishes.Wear = WearToDraw(wear);
@@ -1368,7 +1368,7 @@ internal sealed partial class Strap
         clipFit = fit;
         clipLength = StrapClip.PinDistance(fit);
         bool mounts = Mounts.Active && BodyFrame.Valid;
-        bool show = mounts && SlingSettings.ShowHardware.Value && modelKind != 1;
+        bool show = mounts && SlingSettings.ShowHardware.Value && modelKind != StrapKinds.Line;
         if (Worn && mounts)
             Mounts.SetFinish(finish);
         for (int w = 0; w < 2; w++)
@@ -1421,7 +1421,7 @@ internal sealed partial class Strap
         if (stretch > 1.08f)
         {
             taut = true;
-            if (Time.time >= nextClank && modelKind != 1 && SlingSettings.ShowHardware.Value)
+            if (Time.time >= nextClank && modelKind != StrapKinds.Line && SlingSettings.ShowHardware.Value)
             {
                 nextClank = Time.time + 0.6f;
                 Feedback.Clank((a + b) * 0.5f);
@@ -1432,7 +1432,7 @@ internal sealed partial class Strap
     private void UpdateBodyShadow()
     {
         bool show = Worn && SlingSettings.BodyShadow.Value && !Governor.LowDetail && !shadowFailed
-                    && BodyFrame.Valid && modelKind != 1;
+                    && BodyFrame.Valid && modelKind != StrapKinds.Line;
         if (!show)
         {
             if (shadow != null)
@@ -1496,7 +1496,7 @@ internal sealed partial class Strap
     // The strap's material sound, louder the faster it moves.
     private void UpdateMaterialSound(Vector3 a, Vector3 b)
     {
-        if (!SlingSettings.MaterialSounds.Value || Time.time < soundReady || modelKind == 1)
+        if (!SlingSettings.MaterialSounds.Value || Time.time < soundReady || modelKind == StrapKinds.Line)
             return;
         float moved = 0f;
         for (int i = 1; i < N - 1; i++)

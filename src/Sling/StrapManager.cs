@@ -723,10 +723,10 @@ namespace SlingMod
                 {
                     continue;
                 }
-                bool unhook = !s.Worn;                                        // first spot
-                bool yours = s.Worn && SlingSettings.TwoPoint.Value           // two points
+                bool firstSpot = !s.Worn;                                     // first spot
+                bool secondSpot = s.Worn && SlingSettings.TwoPoint.Value      // two points
                     && !s.HasPin1 && !hs.Yank;                                // ready for the 2nd
-                if (!unhook && !yours)
+                if (!firstSpot && !secondSpot)
                 {
                     continue;
                 }
@@ -738,7 +738,7 @@ namespace SlingMod
                 hintHand = h.transform.position;
                 have = true;
                 hintSide = side;
-                exclude = yours ? (int)s.Slot : -1;
+                exclude = secondSpot ? (int)s.Slot : -1;
                 hintMask = CarryChoice.MaskFor(s);            // what you've asked to see
                 break;
             }
@@ -841,16 +841,16 @@ namespace SlingMod
         {
             Strap best = null;
             int bestIdx = -1;
-            float best2 = SlingSettings.GrabRadius.Value;
+            float bestDist = SlingSettings.GrabRadius.Value;
             foreach (Strap s in straps)
             {
                 int other = s.HandIdx[1 - side];
-                int i = s.NearestPoint(pos, best2, other, out float d2);
+                int i = s.NearestPoint(pos, bestDist, other, out float dist);
                 if (i >= 0)
                 {
                     best = s;
                     bestIdx = i;
-                    best2 = d2;
+                    bestDist = dist;
                 }
             }
             if (best == null)
@@ -919,19 +919,19 @@ namespace SlingMod
         {
             Strap best = null;
             int bestIdx = -1;
-            float best2 = SlingSettings.GrabRadius.Value;
-            float reach = SlingSettings.StrapHints.Value ? Mathf.Max(best2, HintRange) : best2;
+            float grabRadius = SlingSettings.GrabRadius.Value;
+            float reach = SlingSettings.StrapHints.Value ? Mathf.Max(grabRadius, HintRange) : grabRadius;
             if (allowed && SlingSettings.GrabHint.Value)
             {
                 foreach (Strap s in straps)
                 {
                     int other = s.HandIdx[1 - side];
-                    int i = s.NearestPoint(handPos, reach, other, out float d2);
+                    int i = s.NearestPoint(handPos, reach, other, out float dist);
                     if (i >= 0)
                     {
                         best = s;
                         bestIdx = i;
-                        reach = d2;
+                        reach = dist;
                     }
                 }
             }
@@ -949,7 +949,7 @@ namespace SlingMod
             {
                 grabDots[side] = new Dot("SlingGrabHint" + side);
             }
-            bool inReach = reach <= best2;
+            bool inReach = reach <= grabRadius;
             grabDots[side].Show(Visuals.Lift(best.PointPos(bestIdx), 0.012f), inReach ? 0.016f : 0.009f,
                 inReach ? new Color(1f, 1f, 1f) : new Color(0.55f, 0.75f, 1f));
         }
@@ -1007,7 +1007,7 @@ namespace SlingMod
             Strap best = null;
             // marks are for reaching the strap by hand, so take it from the hand that's
             // close, not a blend of both controllers
-            float d2 = HintRange;
+            float bestDist = HintRange;
 
             if (SlingSettings.StrapHints.Value && !Calibration.Active && !TapeTool.Active)
             {
@@ -1021,21 +1021,21 @@ namespace SlingMod
                     Vector3 handPos = h.transform.position;
                     foreach (Strap s in straps)
                     {
-                        float a = 0f;
-                        if (hands[side].Strap != s && s.NearestPoint(handPos, d2, -1, out a) < 0)
+                        float dist = 0f;
+                        if (hands[side].Strap != s && s.NearestPoint(handPos, bestDist, -1, out dist) < 0)
                         {
                             continue;
                         }
-                        if (a <= d2)
+                        if (dist <= bestDist)
                         {
                             best = s;
-                            d2 = a;
+                            bestDist = dist;
                         }
                     }
                 }
             }
 
-            float fade = Mathf.Clamp01((HintRange - d2) / 0.25f);
+            float fade = Mathf.Clamp01((HintRange - bestDist) / 0.25f);
             if (best == null || fade < 0.05f)
             {
                 HideMarks();
@@ -1048,12 +1048,12 @@ namespace SlingMod
                 Notify.Send("Marks on the strap", "Green: where the strap is fixed to the gun. Yellow: length adjuster (grip + trigger). Orange: the clip on your body (pull it away to take the strap off).", 7f);
             }
 
-            float big = 0.016f * Mathf.Lerp(HintRange / 1f, 1f, fade);
+            float big = 0.016f * Mathf.Lerp(HintRange, 1f, fade);
             bool parked = best.SuppressPull;         // gun in a hand: no swivel marks
             best.GetSwivels(out Vector3 wA, out Vector3 wB);
 
-            Vector3 swivelA = Vector3.zero;
-            bool haveAdjuster = SlingSettings.HandLength.Value && !best.Worn && best.TryGetAdjuster(out swivelA);
+            Vector3 adjusterPos = Vector3.zero;
+            bool haveAdjuster = SlingSettings.HandLength.Value && !best.Worn && best.TryGetAdjuster(out adjusterPos);
             Vector3 pin0 = Vector3.zero, pin1 = Vector3.zero;
             bool havePin0 = best.TryGetPinPoint(0, out pin0);
             bool havePin1 = best.TryGetPinPoint(1, out pin1);
@@ -1061,7 +1061,7 @@ namespace SlingMod
             Color green = new Color(0.35f, 1f, 0.45f);
             ShowMark(0, !parked, wA, big, green);
             ShowMark(1, !parked, wB, big, green);
-            ShowMark(2, haveAdjuster, swivelA, big, new Color(1f, 0.9f, 0.3f));
+            ShowMark(2, haveAdjuster, adjusterPos, big, new Color(1f, 0.9f, 0.3f));
             // orange: the clips on your body
             ShowMark(3, havePin0, pin0, big, new Color(1f, 0.5f, 0.2f));
             ShowMark(4, havePin1, pin1, big, new Color(1f, 0.5f, 0.2f));
@@ -1116,7 +1116,7 @@ namespace SlingMod
             // the strap points that sat on the body spots, so the new strap hangs the same way
             int keepIdx = wasWorn ? from.WearIdx0 : hs.Idx;
             int keepIdx2 = from.WearIdx1;
-            string was = from.Key;
+            string oldKey = from.Key;
 
             RemoveStrap(from);
 
@@ -1142,7 +1142,7 @@ namespace SlingMod
             Feedback.Pulse(right, 0.6f);
             Feedback.Latch(to.worldCenterOfMass);
             Notify.Send("Strap moved",
-                was + " -> " + fresh.Key + (wasWorn ? ", still on " + WearPoints.NameOf(slot) : ""), 3f);
+                oldKey + " -> " + fresh.Key + (wasWorn ? ", still on " + WearPoints.NameOf(slot) : ""), 3f);
             return true;
         }
 
