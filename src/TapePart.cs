@@ -53,16 +53,16 @@ internal sealed class TapePart
                 var t = bc.transform;
                 var c = bc.center;
                 var e = bc.size * 0.5f;
-                var local = new Vector3[8];
+                var corners = new Vector3[8];
                 for (int i = 0; i < 8; i++)
                 {
                     var p = new Vector3(
                         c.x + ((i & 1) == 0 ? -e.x : e.x),
                         c.y + ((i & 2) == 0 ? -e.y : e.y),
                         c.z + ((i & 4) == 0 ? -e.z : e.z));
-                    local[i] = t.TransformPoint(p);
+                    corners[i] = t.TransformPoint(p);
                 }
-                boxes.Add(local);
+                boxes.Add(corners);
             }
             else rayColliders.Add(collider);
         }
@@ -149,14 +149,14 @@ internal sealed class TapePart
         foreach (var collider in part)
         {
             if (collider == null) continue;
-            if (collider.Raycast(new Ray(c - axis * 0.6f, axis), out var above, 1.2f))
+            if (collider.Raycast(new Ray(c - axis * 0.6f, axis), out var loHit, 1.2f))
             {
-                lo = Mathf.Min(lo, Vector3.Dot(above.point - c, axis));
+                lo = Mathf.Min(lo, Vector3.Dot(loHit.point - c, axis));
                 any = true;
             }
-            if (collider.Raycast(new Ray(c + axis * 0.6f, -axis), out var below, 1.2f))
+            if (collider.Raycast(new Ray(c + axis * 0.6f, -axis), out var hiHit, 1.2f))
             {
-                hi = Mathf.Max(hi, Vector3.Dot(below.point - c, axis));
+                hi = Mathf.Max(hi, Vector3.Dot(hiHit.point - c, axis));
                 any = true;
             }
         }

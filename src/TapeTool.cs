@@ -215,7 +215,7 @@ namespace SlingMod
             beam.Show(origin, end, 0.003f, new Color(tape.r, tape.g, tape.b, 0.9f));
 
             // Eraser mode plans nothing.
-            bool riskless = false;
+            bool noFit = false;
             if (hit && !erase)
             {
                 if (Time.time >= nextPreview)
@@ -223,7 +223,7 @@ namespace SlingMod
                     nextPreview = Time.time + 0.12f;
                     previewPlan = Plan(target, hitCollider, point, normal, NewSpec(), preview: true);
                 }
-                riskless = previewPlan == null;
+                noFit = previewPlan == null;
                 ShowPreview(tape);
             }
             else
@@ -231,7 +231,7 @@ namespace SlingMod
                 previewPlan = null;
                 preview.Hide();
             }
-            Color dc = hit ? (riskless ? EraseColor : tape) : AimColor;
+            Color dc = hit ? (noFit ? EraseColor : tape) : AimColor;
             if (erase && hit && PickWrap(target, point) != null) dc = Color.white;
             cursor.Show(Visuals.Lift(end, 0.004f), SlingSettings.DotSize.Value * (hit ? 1f : 0.7f), dc);
             if (Time.time >= nextBuzz && AnyWinding(target))
@@ -505,15 +505,15 @@ namespace SlingMod
                 }
             }
             if (aimed == null) return;
-            Bounds near2 = aimed.bounds;
-            near2.Expand(0.02f);
+            Bounds aimedBounds = aimed.bounds;
+            aimedBounds.Expand(0.02f);
             foreach (Collider c in cols)
             {
                 if (c == null) continue;
                 if (c == aimed) { result.Add(c); continue; }
                 Bounds b = c.bounds;
                 b.Expand(0.02f);
-                if (near2.Intersects(b)) result.Add(c);
+                if (aimedBounds.Intersects(b)) result.Add(c);
             }
         }
         private static Vector3 ChooseAxis(Rigidbody rb, List<Collider> part, Vector3 c0, Collider hitCollider)

@@ -123,31 +123,31 @@ namespace SlingMod
             if (ok == 0 && surf.Boxes.Count > 0 && FitToBounds(
                     surf, raw, c, axis, u, v, pMin, pMax)) note = "colliders adjusted to the mesh bounds";
 
-            var first2 = TapeShape.BoxCenter(raw[nm / 2]);
+            var midCenter = TapeShape.BoxCenter(raw[nm / 2]);
             float off = Mathf.Clamp(spec.Offset, 0f, 0.03f);
             var shapes = new Vector2[nm][];
             for (int i = 0; i < nm; i++)
             {
-                shapes[i] = new Vector2[72];
-                TapeShape.SupportRing(raw[i], first2, off, shapes[i]);
+                shapes[i] = new Vector2[TapeShape.Ring];
+                TapeShape.SupportRing(raw[i], midCenter, off, shapes[i]);
             }
             float scale = ItemScale(tr);
-            Vector3 c0 = c + u * first2.x + v * first2.y;
+            Vector3 c0 = c + u * midCenter.x + v * midCenter.y;
             for (int i = 0; i < nm; i++)
-                for (int k = 0; k < 72; k++) shapes[i][k] /= scale;
+                for (int k = 0; k < TapeShape.Ring; k++) shapes[i][k] /= scale;
             float z1 = z0c + turns * pitch * 0.5f;
-            var s2 = spec.Clone();
-            s2.Width = width; s2.Turns = turns;
-            s2.Center = tr.InverseTransformPoint(c0 + axis * z1);
-            s2.Axis = tr.InverseTransformDirection(axis).normalized;
+            var solved = spec.Clone();
+            solved.Width = width; solved.Turns = turns;
+            solved.Center = tr.InverseTransformPoint(c0 + axis * z1);
+            solved.Axis = tr.InverseTransformDirection(axis).normalized;
             Note = note + $", width {width * 100f:0.0} cm, {turns} turn(s)";
             return new TapePlan
             {
-                Spec = s2,
+                Spec = solved,
                 Origin = tr.InverseTransformPoint(c0),
                 U = tr.InverseTransformDirection(u).normalized,
                 V = tr.InverseTransformDirection(v).normalized,
-                Axis = s2.Axis,
+                Axis = solved.Axis,
                 Rings = shapes,
                 ZFirst = h0 / scale, ZStep = slStep / scale,
                 Z0 = z0c / scale, Width = width / scale, Pitch = pitch / scale,
@@ -260,16 +260,16 @@ namespace SlingMod
             {
                 Vector3 center = tr.TransformPoint(b.Center);
                 Vector3[] bax = new Vector3[3]; var bh = new float[3];
-                bool axial = true;
+                bool containsCenter = true;
                 for (int q = 0; q < 3; q++)
                 {
                     bax[q] = tr.TransformDirection(b.Axis[q]).normalized;
                     bh[q] = b.Half[q] * sc;
                     // кутията трябва да съдържа центъра (с 2 cm толеранс)
-                    if (Mathf.Abs(Vector3.Dot(c - center, bax[q])) > bh[q] + 0.02f) axial = false;
+                    if (Mathf.Abs(Vector3.Dot(c - center, bax[q])) > bh[q] + 0.02f) containsCenter = false;
                 }
                 float vol = bh[0] * bh[1] * bh[2];
-                if (axial && vol < bv) { best = b; bv = vol; wc = center; wax = bax; wh = bh; }
+                if (containsCenter && vol < bv) { best = b; bv = vol; wc = center; wax = bax; wh = bh; }
             }
             if (best == null) return false;
             int ai = 0; float bd = -1f;
@@ -308,15 +308,15 @@ namespace SlingMod
             if (b2 - a2 - nr > Margin) { a2 = mv0 - cmar; b2 = mv1 + cmar; }
             for (int s = 0; s < hulls.Count; s++)
             {
-                var fit2 = new List<Vector2>(hulls[s].Count);
+                var fitted = new List<Vector2>(hulls[s].Count);
                 foreach (var pt in hulls[s])
                 {
                     float p = pt.x * emu + pt.y * emv, qp = pt.x * enu + pt.y * env;
                     float nu = a1 + (p - mu0) / mr * (b1 - a1);
-                    float nn2 = a2 + (qp - mv0) / nr * (b2 - a2);
-                    fit2.Add(new Vector2(nu * emu + nn2 * enu, nu * emv + nn2 * env));
+                    float nv = a2 + (qp - mv0) / nr * (b2 - a2);
+                    fitted.Add(new Vector2(nu * emu + nv * enu, nu * emv + nv * env));
                 }
-                var hn = TapeShape.Hull(fit2);
+                var hn = TapeShape.Hull(fitted);
                 if (hn.Count >= 3) hulls[s] = hn;
             }
             return true;

@@ -62,9 +62,9 @@ internal sealed class TapeWrap
         tailBase = new Vector3[colX.Length];
         // The wrinkle seed comes from where the wrap was placed, not from
         // the direction it points.
-        Vector3 ck = Spec.Center;
-        seed = Mathf.Floor(ck.x * 50f) * 1.37f + Mathf.Floor(ck.y * 50f) * 2.11f
-            + Mathf.Floor(ck.z * 50f) * 0.73f;
+        Vector3 center = Spec.Center;
+        seed = Mathf.Floor(center.x * 50f) * 1.37f + Mathf.Floor(center.y * 50f) * 2.11f
+            + Mathf.Floor(center.z * 50f) * 0.73f;
         mesh = new Mesh();
         mesh.MarkDynamic();
         mat = Visuals.NewMaterial(Color.white);
@@ -113,7 +113,7 @@ internal sealed class TapeWrap
         float beyond = Mathf.Max(0f, Mathf.Max(lo - axial, axial - hi));
         float zc = Mathf.Clamp(axial, lo, hi);
         float best = float.MaxValue;
-        for (int i = 0; i < 72; i++)
+        for (int i = 0; i < TapeShape.Ring; i++)
         {
             Vector2 p = plan.PointAt(zc, i);
             float dx = p.x - x, dy = p.y - y;
@@ -201,19 +201,19 @@ internal sealed class TapeWrap
     private float Height(float x, float lapFactor)
     {
         float t = thickness;
-        float bx;
-        if (x <= lapEnd) bx = t * (1f + lapFactor);
-        else if (x >= rampEnd) bx = t;
-        else bx = Mathf.Lerp(t * (1f + lapFactor), t, (x - lapEnd) / (rampEnd - lapEnd));
+        float h;
+        if (x <= lapEnd) h = t * (1f + lapFactor);
+        else if (x >= rampEnd) h = t;
+        else h = Mathf.Lerp(t * (1f + lapFactor), t, (x - lapEnd) / (rampEnd - lapEnd));
 
         // The edges thin out toward each side.
         float fromLeft = x + plan.Width * 0.5f;
         if (fromLeft < edgeWidth)
-            bx -= 0.45f * t * (1f - Mathf.Clamp01(fromLeft / edgeWidth));
+            h -= 0.45f * t * (1f - Mathf.Clamp01(fromLeft / edgeWidth));
         float fromRight = plan.Width * 0.5f - x;
         if (fromRight < edgeWidth)
-            bx -= 0.65f * t * (1f - Mathf.Clamp01(fromRight / edgeWidth));
-        return bx;
+            h -= 0.65f * t * (1f - Mathf.Clamp01(fromRight / edgeWidth));
+        return h;
     }
 
     /// <summary>A value that sways about zero along the length and runs at a
@@ -240,7 +240,7 @@ internal sealed class TapeWrap
 
     private void Build(float progress)
     {
-        const int perTurn = 72;
+        const int perTurn = TapeShape.Ring;
         int total = plan.Turns * perTurn;
         float p = Mathf.Clamp01(progress);
         float shown = p * total;
@@ -268,7 +268,7 @@ internal sealed class TapeWrap
         // Arc length along the middle column drives the texture's long
         // coordinate.
         float arc = 0f;
-        Vector3 prevOut = Vector3.zero;
+        Vector3 prevMid = Vector3.zero;
         Vector3 lastBisector = Vector3.up;
         float lastZ0 = 0f;
         float lastT = 0f;
@@ -294,15 +294,15 @@ internal sealed class TapeWrap
                 {
                     // Worn tape wrinkles across the cross-section. The height
                     // never drops below a fraction of the thickness.
-                    float ka = colX[c];
-                    float s1 = Wrinkle(t, ka);
+                    float across = colX[c];
+                    float s1 = Wrinkle(t, across);
                     // Ridges only where the signal is high, not a carpet of
                     // tiny bumps.
-                    float s2 = Mathf.Max(0f, Wrinkle(t * 1.9f + 3f, ka * 1.3f + 3f) - 0.45f);
+                    float s2 = Mathf.Max(0f, Wrinkle(t * 1.9f + 3f, across * 1.3f + 3f) - 0.45f);
                     height = Mathf.Max(0.15f * thickness,
                         height + wear * (0.3f * thickness * s1 + 1.1f * thickness * s2));
                     // Worn edge stitching pulls slightly off the line.
-                    if (width * 0.5f - ka < edgeWidth * 1.5f)
+                    if (width * 0.5f - across < edgeWidth * 1.5f)
                         x += wear * 0.0004f * Wrinkle(t * 1.3f, 7f);
                 }
                 Vector2 q = plan.PointAt(x, t01);
@@ -313,8 +313,8 @@ internal sealed class TapeWrap
                     + plan.Axis * x;
             }
 
-            if (i > 0) arc += Vector3.Distance(tmpPos[mid], prevOut);
-            prevOut = tmpPos[mid];
+            if (i > 0) arc += Vector3.Distance(tmpPos[mid], prevMid);
+            prevMid = tmpPos[mid];
 
             for (int c = 0; c < n; c++)
             {
@@ -363,22 +363,22 @@ internal sealed class TapeWrap
             for (int i = 1; i <= TailRings; i++)
             {
                 float f = i / (float)TailRings;
-                float ah = tailLen * f;
+                float along = tailLen * f;
                 float aside = tailLen * (0.15f * f + 0.55f * f * f);
-                float hv = 0.15f + 1.1f * f;
-                Vector3 aldir = (lastBisector - tdir * hv).normalized;
-                float nz = Mathf.Lerp(0.85f, 1f, f);
+                float lean = 0.15f + 1.1f * f;
+                Vector3 tailNormal = (lastBisector - tdir * lean).normalized;
+                float ao = Mathf.Lerp(0.85f, 1f, f);
                 for (int c = 0; c < n; c++)
                 {
                     float x = colX[c];
                     Vector3 pos = tailBase[c]
-                        + tdir * ah
+                        + tdir * along
                         + lastBisector * aside
                         - plan.Axis * (x * 0.22f * f * f);
                     Color color = wear > 0f ? WornColor(baseColor, wear, x, rings + i, width) : baseColor;
-                    data.AddLit(pos, aldir,
-                        new Vector2((arc + ah) / repeat, (x + width * 0.5f) / Mathf.Max(width, 0.0001f)),
-                        color, matKind, rough, nz);
+                    data.AddLit(pos, tailNormal,
+                        new Vector2((arc + along) / repeat, (x + width * 0.5f) / Mathf.Max(width, 0.0001f)),
+                        color, matKind, rough, ao);
                 }
             }
 

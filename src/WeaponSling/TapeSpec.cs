@@ -39,8 +39,8 @@ namespace SlingMod
         // seam: a fraction, never a rounded index.
         public Vector2 PointAt(float z, float f)
         {
-            const int S = 72;
-            int last = Rings.Length;
+            const int S = TapeShape.Ring;
+            int ringCount = Rings.Length;
             int a = Mathf.FloorToInt(f);
             float ff = f - a;
             a = ((a % S) + S) % S;
@@ -50,7 +50,7 @@ namespace SlingMod
             int r;
             float t;
             if (g <= 0f) { r = 0; t = 0f; }
-            else if (g >= last - 1) { r = last - 2; t = 1f; }
+            else if (g >= ringCount - 1) { r = ringCount - 2; t = 1f; }
             else { r = (int)g; t = g - r; }
 
             Vector2 r0 = Vector2.Lerp(Rings[r][a], Rings[r][an], ff);
