@@ -15,12 +15,12 @@ namespace SlingMod
         public const int ShapeChain = 3;
 
         // Kind indices into Recipes that get their own sampling or textures.
-        private const int KindLeather = 2, KindQuilted = 3, KindRope = 5, KindStriped = 8,
+        private const int KindLeather = 2, KindQuilted = 3, KindRope = 5, KindCobra = 8,
             KindStudded = 12, KindBeads = 13, KindKnotted = 14;
 
         // Adjuster, fitting, texture, neon, charm and patch choices as stored in the look.
-        private const int AdjNone = 0, AdjHook = 1, AdjTri = 2, AdjSlider = 4, AdjTube = 5;
-        private const int FitBar = 0;
+        private const int AdjNone = 0, AdjSlide = 1, AdjTri = 2, AdjTongue = 4, AdjCordLock = 5;
+        private const int FitRing = 0;
         private const int TexAuthentic = 0, TexStretched = 3;
         private const int NeonSteady = 1, NeonBreathe = 2, NeonRainbow = 3;
         private const int CharmTag = 1;
@@ -598,19 +598,19 @@ namespace SlingMod
             // Hardware first: the fitting has to be measured before the band
             // is laid, since the band is trimmed by its reach.
             int fit = -1;
-            int adjKey = 0;
+            int adj = 0;
             if (hardware)
             {
                 fit = look.Fitting == 0 ? rc.Fitting : look.Fitting - 1;
-                adjKey = look.Adjuster == 0 ? rc.Adjuster : look.Adjuster - 1;
-                adjKey = FitAdjuster(adjKey);
+                adj = look.Adjuster == 0 ? rc.Adjuster : look.Adjuster - 1;
+                adj = FitAdjuster(adj);
             }
             int finish = look.Finish == 0 ? rc.Finish : look.Finish - 1;
             float halfWidth = width * 0.5f;
             float whipR = rc.Whip ? rc.TubeR * width : 0f;
             EnsureFitting(fit, finish, halfWidth, whipR, look.Accent);
             float reachA = fit >= 0 ? fitReach : 0f;
-            float reachB = fit >= 0 ? fitWidth : 0f;
+            float endWidth = fit >= 0 ? fitWidth : 0f;
 
             // The band is trimmed by the fitting's reach at both ends.
             MakeBand(reachA, reachA);
@@ -619,21 +619,21 @@ namespace SlingMod
             // Decide what exists before meshes are sized, so switching a way
             // off doesn't leave stale vertices fighting the new layout.
             int stripe = look.Stripe == 0 ? rc.Stripe : look.Stripe - 1;
-            float tailLen = Parts.TailLength(adjKey);
-            bool tail = IsRibbon && adjKey != 0 && tailLen > 0f;
-            bool cuff = IsRibbon && fit >= 0 && rc.Cuff > 0f && fit != 3 && fit != 0;
-            SetTopology(IsRibbon ? stripe : 0, tail, tail && adjKey == 4, cuff);
+            float tailLen = Parts.TailLength(adj);
+            bool tail = IsRibbon && adj != AdjNone && tailLen > 0f;
+            bool cuff = IsRibbon && fit >= 0 && rc.Cuff > 0f && fit != FitKinds.Claw && fit != FitRing;
+            SetTopology(IsRibbon ? stripe : 0, tail, tail && adj == AdjTongue, cuff);
 
             if (IsChain)
                 BuildChain(baseColor, width * squeeze);
             else if (IsTube)
-                BuildTube(baseColor, textureMode, width, squeeze, textureMode == 0 && !rc.Neon && rc.BeadPitch <= 0f);
+                BuildTube(baseColor, textureMode, width, squeeze, textureMode == TexAuthentic && !rc.Neon && rc.BeadPitch <= 0f);
             else if (IsLegacy)
                 BuildLegacyRibbon(baseColor, textureMode, width, squeeze);
             else
             {
                 float across = width * squeeze;
-                float tapA = reachB > 0f ? Mathf.Clamp(reachB / across, 0.5f, 1f) : 1f;
+                float tapA = endWidth > 0f ? Mathf.Clamp(endWidth / across, 0.5f, 1f) : 1f;
                 float tapB = tapA;
                 BuildRibbon(baseColor, look.Accent, textureMode, across, tapA, tapB, cuff);
             }
@@ -646,7 +646,7 @@ namespace SlingMod
             if (studGo != null && studGo.activeSelf != studs) studGo.SetActive(studs);
             if (studs) BuildStuds(finish, cuff);
 
-            UpdateHardware(fit, adjKey, finish, halfWidth, baseColor, look.Accent, tail,
+            UpdateHardware(fit, adj, finish, halfWidth, baseColor, look.Accent, tail,
                 width * squeeze, textureMode);
 
             bandMesh.vertices = verts;
@@ -680,10 +680,10 @@ namespace SlingMod
         {
             if (IsChain) return AdjNone;
             if (IsTube)
-                return adj != AdjNone ? AdjTube : AdjNone;
-            if (adj == AdjTube)
-                return IsRibbon ? AdjTri : AdjHook;
-            if (IsLegacy && adj != AdjNone) return AdjHook;
+                return adj != AdjNone ? AdjCordLock : AdjNone;
+            if (adj == AdjCordLock)
+                return IsRibbon ? AdjTri : AdjSlide;
+            if (IsLegacy && adj != AdjNone) return AdjSlide;
             return adj;
         }
 
@@ -828,7 +828,7 @@ namespace SlingMod
             {
                 if (kind == KindLeather || kind == KindStudded) return Textures.Leather;
                 if (kind == KindQuilted) return Textures.Quilt;
-                if (kind == KindStriped) return Textures.Get(7);
+                if (kind == KindCobra) return Textures.Get(7);
                 return Textures.WebbingHd;
             }
             return given;
@@ -893,8 +893,8 @@ namespace SlingMod
         {
             stripeFx = Mathf.Clamp(SlingSettings.StripeFx.Value, 0, 2);
             stitchFx = SlingSettings.GlowStitches.Value ? 2 : 0;
-            float ar = accent.r * 0.3f + accent.g * 0.59f + accent.b * 0.11f;
-            stitchGlow = ar < 0.25f ? new Color(0.4f, 1f, 0.35f, 1f) : accent;
+            float accentLum = accent.r * 0.3f + accent.g * 0.59f + accent.b * 0.11f;
+            stitchGlow = accentLum < 0.25f ? new Color(0.4f, 1f, 0.35f, 1f) : accent;
 
             bool vc = Visuals.VertexColors;
             float repeat = IsCamo(textureMode) ? RepeatCamo : RepeatWebbing;
@@ -966,13 +966,13 @@ namespace SlingMod
 
             for (int s = 0; s < strips.Length; s++)
             {
-                Strip St = strips[s];
-                if (St.Kind == StripTop)
+                Strip strip = strips[s];
+                if (strip.Kind == StripTop)
                 {
-                    Color c = St.ColorIdx == 1 ? accent : baseColor;
-                    for (int k = 0; k < St.Cols; k++)
+                    Color c = strip.ColorIdx == 1 ? accent : baseColor;
+                    for (int k = 0; k < strip.Cols; k++)
                     {
-                        float side = St.A + (St.B - St.A) * k / (St.Cols - 1);
+                        float side = strip.A + (strip.B - strip.A) * k / (strip.Cols - 1);
                         float along = side * d;
                         float ratio = d > 1e-6f ? along / d : 0f;
                         float lift = tzh + padh * (1f - ratio * ratio);
@@ -981,7 +981,7 @@ namespace SlingMod
                         Vector3 p = center + across * along + face * lift;
                         verts[idx] = p;
                         Color col = vc ? Shaded(n, p, c, 1f - 0.18f * (side * side) * (side * side)) : white;
-                        if (vc && stripeFx != 0 && St.ColorIdx == 1)
+                        if (vc && stripeFx != 0 && strip.ColorIdx == 1)
                             col = Shading.StripeEffect(stripeFx, col, c, n, p);
                         cols[idx] = col;
                         uvs[idx] = new Vector2(u, hw > 1e-6f ? (along / hw + 1f) * 0.5f : 0.5f);
@@ -990,25 +990,25 @@ namespace SlingMod
                 }
                 else
                 {
-                    float sign = St.Sign;
+                    float sign = strip.Sign;
                     float across0, face0, across1, face1;
                     Vector3 nCorner;
                     float shade;
-                    if (St.Kind == StripChamTop)
+                    if (strip.Kind == StripChamTop)
                     {
                         across0 = sign * d; face0 = tzh;
                         across1 = sign * hw; face1 = tzh - e;
                         nCorner = (across * (sign * 0.7071f) + face * 0.7071f).normalized;
                         shade = 0.88f;
                     }
-                    else if (St.Kind == StripSide)
+                    else if (strip.Kind == StripSide)
                     {
                         across0 = sign * hw; face0 = tzh - e;
                         across1 = sign * hw; face1 = -(tzh - e);
                         nCorner = across * sign;
                         shade = 0.72f;
                     }
-                    else if (St.Kind == StripChamBot)
+                    else if (strip.Kind == StripChamBot)
                     {
                         across0 = sign * hw; face0 = -tzh + e;
                         across1 = sign * d; face1 = -tzh;
@@ -1092,12 +1092,12 @@ namespace SlingMod
                 float span = bDist[walk + 1] - bDist[walk];
                 float u = span > 1e-9f ? Mathf.Clamp01((s - bDist[walk]) / span) : 0f;
                 Vector3 bp = Vector3.Lerp(bPos[walk], bPos[walk + 1], u);
-                Vector3 t2 = bTan[walk] * (1f - u) + bTan[walk + 1] * u;
-                t2 = t2.sqrMagnitude > 1e-10f ? t2.normalized : bTan[walk];
+                Vector3 along = bTan[walk] * (1f - u) + bTan[walk + 1] * u;
+                along = along.sqrMagnitude > 1e-10f ? along.normalized : bTan[walk];
                 Vector3 w = bWid[walk] * (1f - u) + bWid[walk + 1] * u;
-                w -= t2 * Vector3.Dot(w, t2);
+                w -= along * Vector3.Dot(w, along);
                 w = w.sqrMagnitude > 1e-10f ? w.normalized : bWid[walk];
-                Vector3 face = sign * Vector3.Cross(t2, w);
+                Vector3 face = sign * Vector3.Cross(along, w);
 
                 // Each dash sits just inside the edge, following the pad dome.
                 float hw = rowHw[walk] + (rowHw[walk + 1] - rowHw[walk]) * u;
@@ -1113,15 +1113,15 @@ namespace SlingMod
                 Vector3 mid = bp + face * (z + StitchLift);
                 Color rowCol = vc ? Shaded(face, mid, thread, 1f) : Color.white;
                 if (vc && stitchFx != 0) rowCol = Shading.StripeEffect(stitchFx, rowCol, stitchGlow, face, mid);
-                PutDash(2 * i, mid - w * a, t2, w, StitchLen, StitchWidth, rowCol);
-                PutDash(2 * i + 1, mid + w * a, t2, w, StitchLen, StitchWidth, rowCol);
+                PutDash(2 * i, mid - w * a, along, w, StitchLen, StitchWidth, rowCol);
+                PutDash(2 * i + 1, mid + w * a, along, w, StitchLen, StitchWidth, rowCol);
             }
 
             // Cuff boxes at both ends use the remaining slots.
-            int half = 2 * EdgeDashes;
+            int firstCuffSlot = 2 * EdgeDashes;
             for (int i = 0; i < 2; i++)
             {
-                int slot = half + i * CuffDashes;
+                int slot = firstCuffSlot + i * CuffDashes;
                 int used = cuff ? PutCuffBox(i, slot, thread, vc) : 0;
                 for (int k = used; k < CuffDashes; k++) HideDash(slot + k, center);
             }
@@ -1193,13 +1193,13 @@ namespace SlingMod
             float length, float width, Color col)
         {
             int k = slot * 4;
-            Vector3 du = center - along * (length * 0.5f);
-            Vector3 fu = center + along * (length * 0.5f);
+            Vector3 back = center - along * (length * 0.5f);
+            Vector3 front = center + along * (length * 0.5f);
             Vector3 dw = across * (width * 0.5f);
-            stitchVerts[k] = du - dw;
-            stitchVerts[k + 1] = du + dw;
-            stitchVerts[k + 2] = fu + dw;
-            stitchVerts[k + 3] = fu - dw;
+            stitchVerts[k] = back - dw;
+            stitchVerts[k + 1] = back + dw;
+            stitchVerts[k + 2] = front + dw;
+            stitchVerts[k + 3] = front - dw;
             stitchCols[k] = col; stitchCols[k + 1] = col;
             stitchCols[k + 2] = col; stitchCols[k + 3] = col;
         }
@@ -1329,7 +1329,7 @@ namespace SlingMod
         {
             float pitch = bandTotal / ChainLinks;
             float length = pitch * 0.85f;
-            float width2 = Mathf.Max(0.004f, length * 0.42f);
+            float linkWidth = Mathf.Max(0.004f, length * 0.42f);
             float wire = Mathf.Max(0.0018f, width * 0.07f);
 
             int walk = 0;
@@ -1346,7 +1346,7 @@ namespace SlingMod
                 w = w.sqrMagnitude > 1e-8f ? w.normalized : bWid[walk];
                 Vector3 h = Vector3.Cross(t, w);
                 Vector3 pa = (i % 2 == 0) ? w : h;
-                ChainLink(i * ChainSides * ChainSegs, p, t, pa, length, width2, wire, color);
+                ChainLink(i * ChainSides * ChainSegs, p, t, pa, length, linkWidth, wire, color);
             }
         }
 
@@ -1377,7 +1377,7 @@ namespace SlingMod
         }
 
         // The loose tail past the adjuster: a thin strip lying on the band,
-        // its tip in its own color, with punched holes for the slider.
+        // its tip in its own color, with punched holes for the tongue buckle.
         private void BuildTail(Color baseColor, Color tipColor, float bandHalf,
             float adjS, int adj, int textureMode)
         {
@@ -1389,7 +1389,7 @@ namespace SlingMod
             // Short bands leave less room than the full tail.
             float tailRoom = bandTotal - 0.03f - s0;
             if (tailRoom < tailLen) tailLen = Mathf.Max(0.01f, tailRoom);
-            float width0 = bandHalf * 0.8f;
+            float tailHalf = bandHalf * 0.8f;
             float thick = 0.0013f;
             float lift = rc.Tz + StitchLift;
             float repeat = IsCamo(textureMode) ? RepeatCamo : RepeatWebbing;
@@ -1418,10 +1418,10 @@ namespace SlingMod
                 float u = dist / repeat;
 
                 int idx = tailBase + s * 4;
-                Vector3 outer = center - w * width0 + face * lift;
-                Vector3 thickened = center - w * width0 + face * (lift + thick);
-                Vector3 thickenedMirror = center + w * width0 + face * (lift + thick);
-                Vector3 outerMirror = center + w * width0 + face * lift;
+                Vector3 outer = center - w * tailHalf + face * lift;
+                Vector3 thickened = center - w * tailHalf + face * (lift + thick);
+                Vector3 thickenedMirror = center + w * tailHalf + face * (lift + thick);
+                Vector3 outerMirror = center + w * tailHalf + face * lift;
                 verts[idx] = outer;
                 verts[idx + 1] = thickened;
                 verts[idx + 2] = thickenedMirror;
@@ -1441,7 +1441,7 @@ namespace SlingMod
             }
 
             // Dark round holes in a row near the start of the tail.
-            if (adj == AdjSlider)
+            if (adj == AdjTongue)
             {
                 Color holeCol = vc ? new Color(0.035f, 0.025f, 0.018f, 1f) : white;
                 float holeR = 0.0017f;
@@ -1469,7 +1469,7 @@ namespace SlingMod
         private void EnsureFitting(int fit, int finish, float halfWidth, float whipRadius, Color accent)
         {
             if (fit < 0) return;
-            int key = fit == FitBar ? Mathf.RoundToInt(halfWidth * 2000f) : 0;
+            int key = fit == FitRing ? Mathf.RoundToInt(halfWidth * 2000f) : 0;
             int whipKey = Mathf.RoundToInt(whipRadius * 10000f);
             bool whipCol = whipRadius > 0f && ColorsDiffer(builtWhipColor, accent, 0.03f);
             if (fit == builtFit && finish == builtFitFinish && key == builtFitHalf && whipKey == builtWhipKey && !whipCol)
@@ -1477,7 +1477,7 @@ namespace SlingMod
             builtFit = fit; builtFitFinish = finish; builtFitHalf = key;
             builtWhipKey = whipKey; builtWhipColor = accent;
 
-            float reach = fit == FitBar && !IsTube ? halfWidth : 0f;
+            float reach = fit == FitRing && !IsTube ? halfWidth : 0f;
             var mesh = PartCache.Fitting(fit, finish, reach, whipRadius, accent, out fitReach, out fitWidth);
             fitRelitA.Set(mesh, fitMeshA);
             fitRelitB.Set(mesh, fitMeshB);
@@ -1527,14 +1527,14 @@ namespace SlingMod
             else { swingFitA.Reset(); swingFitB.Reset(); }
 
             float adjS = bandTotal * rc.AdjAt;
-            bool hasAdj = adj != 0;
+            bool hasAdj = adj != AdjNone;
             adjGo.SetActive(hasAdj);
             if (hasAdj)
             {
                 int key = Mathf.RoundToInt(halfWidth * 2000f);
-                // The slider takes the band color; other adjusters rebuild
+                // The tongue buckle takes the band color; other adjusters rebuild
                 // only on finish or width.
-                bool adjCol = adj == 4 && ColorsDiffer(builtAdjColor, bandColor, 0.03f);
+                bool adjCol = adj == AdjTongue && ColorsDiffer(builtAdjColor, bandColor, 0.03f);
                 if (adj != builtAdj || finish != builtAdjFinish || key != builtAdjHalf || adjCol)
                 {
                     builtAdj = adj; builtAdjFinish = finish; builtAdjHalf = key;
@@ -1542,25 +1542,25 @@ namespace SlingMod
                     var m = PartCache.Adjuster(adj, finish, halfWidth, bandColor);
                     adjRelit.Set(m, adjMesh);
                 }
-                Vector3 after, afterT, afterW;
-                SampleBand(adjS, out after, out afterT, out afterW);
-                Quaternion aRot = Quaternion.LookRotation(Vector3.Cross(afterT, afterW), afterT);
-                if (swing) aRot = Swing.Lean(aRot, swingAdj.Step(after, 0.04f, 0.12f));
+                Vector3 adjP, adjT, adjW;
+                SampleBand(adjS, out adjP, out adjT, out adjW);
+                Quaternion aRot = Quaternion.LookRotation(Vector3.Cross(adjT, adjW), adjT);
+                if (swing) aRot = Swing.Lean(aRot, swingAdj.Step(adjP, 0.04f, 0.12f));
                 else swingAdj.Reset();
-                adjGo.transform.SetPositionAndRotation(after, aRot);
+                adjGo.transform.SetPositionAndRotation(adjP, aRot);
                 adjRelit.Update(adjGo.transform);
-                AdjusterPoint = after;
+                AdjusterPoint = adjP;
             }
             else swingAdj.Reset();
             AdjusterShown = hasAdj;
 
-            // The tail tip is a darker band color for the slider, else the accent.
+            // The tail tip is a darker band color for the tongue buckle, else the accent.
             if (tail && hasAdj)
             {
-                Color mute = adj == AdjSlider
+                Color tip = adj == AdjTongue
                     ? new Color(bandColor.r * 0.8f, bandColor.g * 0.8f, bandColor.b * 0.8f, 1f)
                     : accent;
-                BuildTail(bandColor, mute, bandWidth * 0.5f, adjS, adj, textureMode);
+                BuildTail(bandColor, tip, bandWidth * 0.5f, adjS, adj, textureMode);
             }
         }
 
@@ -1592,8 +1592,8 @@ namespace SlingMod
             if (SlingSettings.SoftSwing.Value && !Governor.LowDetail)
             {
                 // Small rock plus the swing's lean.
-                float chainSway = Mathf.Sin(Time.time * 1.3f + j) * 1.5f;
-                rot = Swing.Lean(rot * Quaternion.Euler(chainSway, 0f, 0f), v.Sway.Step(pos[j], 0.07f, 0.7f));
+                float rock = Mathf.Sin(Time.time * 1.3f + j) * 1.5f;
+                rot = Swing.Lean(rot * Quaternion.Euler(rock, 0f, 0f), v.Sway.Step(pos[j], 0.07f, 0.7f));
             }
             else { v.Sway.Reset(); rot *= Quaternion.Euler(Mathf.Sin(Time.time * 1.7f + j) * 6f, 0f, 0f); }
             v.Go.transform.SetPositionAndRotation(pos[j], rot);
@@ -1622,19 +1622,18 @@ namespace SlingMod
                 // 24x40mm plate below the charm.
                 float hw = 0.012f, hh = 0.020f, off = -0.036f, eps = 0.001f;
                 var tagMd = new MeshData();
-                Color w1 = new Color(1f, 1f, 1f, 1f);
-                int b = tagMd.Add(new Vector3(hw, off - hh, eps), new Vector2(0f, 0f), w1);
-                int c = tagMd.Add(new Vector3(-hw, off - hh, eps), new Vector2(1f, 0f), w1);
-                int d = tagMd.Add(new Vector3(-hw, off + hh, eps), new Vector2(1f, 1f), w1);
-                int e = tagMd.Add(new Vector3(hw, off + hh, eps), new Vector2(0f, 1f), w1);
+                Color white = new Color(1f, 1f, 1f, 1f);
+                int b = tagMd.Add(new Vector3(hw, off - hh, eps), new Vector2(0f, 0f), white);
+                int c = tagMd.Add(new Vector3(-hw, off - hh, eps), new Vector2(1f, 0f), white);
+                int d = tagMd.Add(new Vector3(-hw, off + hh, eps), new Vector2(1f, 1f), white);
+                int e = tagMd.Add(new Vector3(hw, off + hh, eps), new Vector2(0f, 1f), white);
                 tagMd.Quad(b, c, d, e);
                 tagMd.Fill(v.TagMesh);
                 v.TagText = null; // force apply on build
             }
             v.TagGo.SetActive(true);
             string text = Remote ? RemoteText : SlingSettings.TagText.Value;
-            string applied = v.TagText;
-            if (applied != text)
+            if (v.TagText != text)
             {
                 v.TagText = text;
                 if (v.TagMat != null) v.TagMat.mainTexture = TextArt.Tag(text);
