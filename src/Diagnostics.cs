@@ -72,7 +72,7 @@ namespace SlingMod
                     + ", loose end " + SlingSettings.TapeTail.Value.ToString()
                     + ", colour mode " + SlingSettings.TapeColorMode.Value.ToString()
                     + ", stripe effect " + SlingSettings.StripeFx.Value.ToString()
-                    + ", metal finishes " + 12.ToString());
+                    + ", metal finishes " + Finishes.Count.ToString());
                 sb.AppendLine("0.12.0: shadow on the body " + SlingSettings.BodyShadow.Value.ToString()
                     + ", soft swing " + SlingSettings.SoftSwing.Value.ToString()
                     + ", both shoulders " + SlingSettings.AutoSecond.Value.ToString()

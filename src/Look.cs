@@ -50,9 +50,9 @@ internal sealed class Look
         Texture = Textures.Clamp(SlingSettings.TextureMode.Value);
         Charm = Mathf.Clamp(SlingSettings.Charm.Value, 0, StrapKinds.CharmNames.Length - 1);
         Charm2 = Mathf.Clamp(SlingSettings.Charm2.Value, 0, StrapKinds.CharmNames.Length - 1);
-        Fitting = Mathf.Clamp(SlingSettings.EndFitting.Value, 0, 6);
-        Adjuster = Mathf.Clamp(SlingSettings.Adjuster.Value, 0, 6);
-        Finish = Mathf.Clamp(SlingSettings.Finish.Value, 0, 12);
+        Fitting = Mathf.Clamp(SlingSettings.EndFitting.Value, 0, FitKinds.Count);
+        Adjuster = Mathf.Clamp(SlingSettings.Adjuster.Value, 0, AdjKinds.Count);
+        Finish = Mathf.Clamp(SlingSettings.Finish.Value, 0, Finishes.Count);
         Accent = new Color(SlingSettings.AccentR.Value, SlingSettings.AccentG.Value, SlingSettings.AccentB.Value);
         Stripe = Mathf.Clamp(SlingSettings.Stripe.Value, 0, StrapKinds.StripeNames.Length - 1);
     }
@@ -66,9 +66,9 @@ internal sealed class Look
         SlingSettings.TextureMode.Value = Textures.Clamp(Texture);
         SlingSettings.Charm.Value = Mathf.Clamp(Charm, 0, StrapKinds.CharmNames.Length - 1);
         SlingSettings.Charm2.Value = Mathf.Clamp(Charm2, 0, StrapKinds.CharmNames.Length - 1);
-        SlingSettings.EndFitting.Value = Mathf.Clamp(Fitting, 0, 6);
-        SlingSettings.Adjuster.Value = Mathf.Clamp(Adjuster, 0, 6);
-        SlingSettings.Finish.Value = Mathf.Clamp(Finish, 0, 12);
+        SlingSettings.EndFitting.Value = Mathf.Clamp(Fitting, 0, FitKinds.Count);
+        SlingSettings.Adjuster.Value = Mathf.Clamp(Adjuster, 0, AdjKinds.Count);
+        SlingSettings.Finish.Value = Mathf.Clamp(Finish, 0, Finishes.Count);
         SlingSettings.AccentR.Value = Accent.r;
         SlingSettings.AccentG.Value = Accent.g;
         SlingSettings.AccentB.Value = Accent.b;
@@ -99,9 +99,9 @@ internal sealed class Look
         l.Model = StrapKinds.Clamp((int)v[0]);
         l.Texture = Textures.Clamp((int)v[1]);
         l.Charm = Mathf.Clamp((int)v[2], 0, StrapKinds.CharmNames.Length - 1);
-        l.Fitting = Mathf.Clamp((int)v[3], 0, 6);
-        l.Adjuster = Mathf.Clamp((int)v[4], 0, 6);
-        l.Finish = Mathf.Clamp((int)v[5], 0, 12);
+        l.Fitting = Mathf.Clamp((int)v[3], 0, FitKinds.Count);
+        l.Adjuster = Mathf.Clamp((int)v[4], 0, AdjKinds.Count);
+        l.Finish = Mathf.Clamp((int)v[5], 0, Finishes.Count);
         l.Stripe = Mathf.Clamp((int)v[6], 0, StrapKinds.StripeNames.Length - 1);
         l.Color = new Color(Mathf.Clamp01(v[7]), Mathf.Clamp01(v[8]), Mathf.Clamp01(v[9]));
         l.Accent = new Color(Mathf.Clamp01(v[10]), Mathf.Clamp01(v[11]), Mathf.Clamp01(v[12]));

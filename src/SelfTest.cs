@@ -60,8 +60,8 @@ namespace SlingMod
 
             Try(t, "Metal finishes (12)", () =>
             {
-                if (Finishes.Names.Length != 12) return false;
-                for (int i = 0; i < 12; i++)
+                if (Finishes.Names.Length != Finishes.Count) return false;
+                for (int i = 0; i < Finishes.Count; i++)
                 {
                     Finishes.Get(i, out var strap, out var gun);
                     if (strap == null || gun == null) return false;
@@ -71,7 +71,7 @@ namespace SlingMod
 
             Try(t, "Strap pictures (11)", () =>
             {
-                for (int i = 0; i < 11; i++)
+                for (int i = 0; i < Textures.Count; i++)
                 {
                     if (i != 1 && Textures.Get(i) == null) return false;   // 1 = Plain: no picture
                 }
@@ -117,12 +117,12 @@ namespace SlingMod
 
             Try(t, "Strap models (14)", () =>
             {
-                if (StrapKinds.Names.Length != 15) return false;
+                if (StrapKinds.Names.Length != StrapKinds.Count) return false;
                 var pts = new Vector3[14];
                 for (int p = 0; p < pts.Length; p++) pts[p] = new Vector3(0f, -p * 0.05f, 0f);
                 var look = new Look();
                 int saved = Finishes.Wear;
-                for (int k = 0; k < 15; k++)
+                for (int k = 0; k < StrapKinds.Count; k++)
                 {
                     if (k == 1) continue;   // index 1 is not in use
                     StrapModel m = null;
@@ -170,7 +170,7 @@ namespace SlingMod
                     var c = PartCache.Fitting(3, 0, 0f, 0f, Color.white, out float uc, out float vc);
                     if (ReferenceEquals(a, c)) return false;
                     Finishes.Wear = 0;
-                    var d = PartCache.Fitting(2, 0, 0f, 0f, Color.white, out vc, out float ud);
+                    var d = PartCache.Fitting(2, 0, 0f, 0f, Color.white, out float ud, out float vd);
                     if (ReferenceEquals(a, d) || d.V.Count == 0) return false;
                     // Charms: cached per shape.
                     var c1 = PartCache.Charm(1);
@@ -209,7 +209,7 @@ namespace SlingMod
                 foreach (var th in StrapStyle.Themes)
                 {
                     if (th.Model < 0 || th.Model >= StrapKinds.Names.Length) return false;
-                    if (th.Finish < 0 || th.Finish > 12) return false;
+                    if (th.Finish < 0 || th.Finish > Finishes.Count) return false;
                     if (th.Charm < 0 || th.Charm >= StrapKinds.CharmNames.Length) return false;
                     if (th.Charm2 < 0 || th.Charm2 >= StrapKinds.CharmNames.Length) return false;
                     if (th.Stripe < 0 || th.Stripe >= StrapKinds.StripeNames.Length) return false;
@@ -254,10 +254,10 @@ namespace SlingMod
             Try(t, "Carry choice", () =>
             {
                 // One mask per size, none empty; a short, a middle and a long gun each in its own size.
-                for (int s = 0; s <= 2; s++) if (CarryChoice.SizeMask(s) == 0) return false;
-                if (CarryChoice.SizeOfLength(0.20f) != 0) return false;
-                if (CarryChoice.SizeOfLength(0.40f) != 1) return false;
-                if (CarryChoice.SizeOfLength(0.90f) != 2) return false;
+                for (int s = 0; s <= CarryChoice.Large; s++) if (CarryChoice.SizeMask(s) == 0) return false;
+                if (CarryChoice.SizeOfLength(0.20f) != CarryChoice.Small) return false;
+                if (CarryChoice.SizeOfLength(0.40f) != CarryChoice.Medium) return false;
+                if (CarryChoice.SizeOfLength(0.90f) != CarryChoice.Large) return false;
                 return true;
             }, "the sizes of guns are not sorted into small, medium and large");
             Try(t, "A mesh can be built", () =>

@@ -270,7 +270,7 @@ namespace SlingMod
             Fix(TapeWear, 0, 3);
             Fix(TapeColorMode, 0, 2);
             Fix(StripeFx, 0, 2);
-            Fix(Finish, 0, 12);
+            Fix(Finish, 0, Finishes.Count);
             Fix(MountMode, 0, 2);
             Fix(MountStyle, 0, 2);
             Fix(Breakaway, 0, 3);
@@ -282,7 +282,7 @@ namespace SlingMod
             Fix(NeonMode, 0, 3);
             Fix(Patch, 0, TextArt.PatchNames.Length - 1);
             Fix(MaxStraps, 1, 8);
-            Fix(TextureMode, 0, 10);
+            Fix(TextureMode, 0, Textures.Count - 1);
             TapeErase.Value = false;
 
             if (Corrected > 0)

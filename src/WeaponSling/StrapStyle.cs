@@ -248,7 +248,7 @@ internal static class StrapStyle {
 
     public static void NextModel()
     {
-        int next = (StrapKinds.Clamp(SlingSettings.StrapModel.Value) + 1) % 15;
+        int next = (StrapKinds.Clamp(SlingSettings.StrapModel.Value) + 1) % StrapKinds.Count;
         SlingSettings.StrapModel.Value = next;
         Notify.Send("Strap model", StrapKinds.Names[next], 2.0f);
     }
