@@ -13,9 +13,9 @@ namespace SlingMod
 
             AddBool(page, Lang.T("Enabled"), SlingSettings.Enabled);
             page.CreateFunction(Lang.T("Attach strap to last held item"), Color.green,
-                (Action)StrapManager.AttachToLastHeld);
+                StrapManager.AttachToLastHeld);
             page.CreateFunction(Lang.T("Calibrate strap on last held item"), Color.cyan,
-                (Action)Calibration.StartForLastHeld);
+                Calibration.StartForLastHeld);
 
             Section(page, Lang.T("Wrap tape"), BuildTape);
             Section(page, Lang.T("Wear spots"), BuildWear);
@@ -45,31 +45,31 @@ namespace SlingMod
         private static void BuildRemove(Page page)
         {
             page.CreateFunction(Lang.T("Take strap off body"), Color.white,
-                (Action)StrapManager.DetachAllFromBody);
+                StrapManager.DetachAllFromBody);
             page.CreateFunction(Lang.T("Remove strap from last held item"), Color.yellow,
-                (Action)StrapManager.RemoveFromLastHeld);
+                StrapManager.RemoveFromLastHeld);
             page.CreateFunction(Lang.T("Remove all straps"), Color.red,
-                (Action)StrapManager.ClearAll);
+                StrapManager.ClearAll);
             page.CreateFunction(Lang.T("Remove all tape from last held item"), Color.yellow,
-                (Action)TapeTool.RemoveAllOnLastHeld);
+                TapeTool.RemoveAllOnLastHeld);
             page.CreateFunction(Lang.T("Forget saved settings of last held gun"), Color.yellow,
-                (Action)StrapManager.ResetLastHeld);
+                StrapManager.ResetLastHeld);
             page.CreateFunction(Lang.T("Forget all saved guns"), Color.red,
-                (Action)(() =>
+                () =>
                 {
                     GunMemory.ForgetAll();
                     Notify.Send("Sling", "All saved guns were forgotten.", 2.0f);
-                }));
+                });
         }
 
         private static void BuildTape(Page page)
         {
             page.CreateFunction(Lang.T("Start wrapping (last held item)"), Color.green,
-                (Action)TapeTool.StartForLastHeld);
+                TapeTool.StartForLastHeld);
             page.CreateFunction(Lang.T("Stop wrapping"), Color.yellow,
-                (Action)(() => TapeTool.Stop(true)));
+                () => TapeTool.Stop(true));
             page.CreateFunction(Lang.T("Undo last wrap on last held item"), Color.white,
-                (Action)TapeTool.UndoLastOnLastHeld);
+                TapeTool.UndoLastOnLastHeld);
             AddBool(page, Lang.T("Eraser mode (the trigger takes off the wrap you aim at)"), SlingSettings.TapeErase);
 
             Section(page, Lang.T("Tape colors"), p =>
@@ -124,12 +124,12 @@ namespace SlingMod
             });
 
             page.CreateFunction(Lang.T("Reset the tape settings"), Color.yellow,
-                (Action)(() =>
+                () =>
                 {
                     SlingSettings.ResetTape();
                     Notify.Send("Wrap tape", "Tape settings are back to normal. Close and open the menu to see the sliders.",
                         3.0f);
-                }));
+                });
         }
 
         private static void AddTapePreset(Page page, int index)
@@ -182,7 +182,7 @@ namespace SlingMod
             {
                 AddEnum(p, Lang.T("Which spot catches the strap"), typeof(CarryPickKind), SlingSettings.CarryPick);
                 p.CreateFunction(Lang.T("Forget where the last held gun was worn"), Color.yellow,
-                    (Action)StrapManager.ForgetCarryLastHeld);
+                    StrapManager.ForgetCarryLastHeld);
             });
 
             Section(page, Lang.T("Mounts and hook"), p =>
@@ -258,14 +258,14 @@ namespace SlingMod
         private static void BuildModel(Page page)
         {
             AddEnum(page, Lang.T("Model"), typeof(StrapModelKind), SlingSettings.StrapModel);
-            page.CreateFunction(Lang.T("Next model"), Color.green, (Action)StrapStyle.NextModel);
+            page.CreateFunction(Lang.T("Next model"), Color.green, StrapStyle.NextModel);
             AddEnum(page, Lang.T("Charm on the strap"), typeof(CharmKind), SlingSettings.Charm);
             AddEnum(page, Lang.T("Second charm"), typeof(CharmKind), SlingSettings.Charm2);
             AddBool(page, Lang.T("Thinner when stretched"), SlingSettings.StretchThin);
             page.CreateFunction(Lang.T("Surprise me (random look)"), Color.cyan,
-                (Action)StrapStyle.Randomize);
+                StrapStyle.Randomize);
             page.CreateFunction(Lang.T("Fitting room (on / off): a strap hangs in front of you"), Color.cyan,
-                (Action)FittingRoom.Toggle);
+                FittingRoom.Toggle);
             Section(page, Lang.T("Themes (a whole look at once)"), p =>
             {
                 AddThemes(p, 0, 6);
@@ -305,7 +305,7 @@ namespace SlingMod
                 p.CreateFunction(Lang.T("Lettering: previous"), Color.yellow,
                     () => StrapStyle.NextTagText(-1));
                 p.CreateFunction(Lang.T("Lettering: read tag.txt"), Color.cyan,
-                    (Action)StrapStyle.LoadTagFile);
+                    StrapStyle.LoadTagFile);
             });
         }
 
@@ -330,11 +330,11 @@ namespace SlingMod
         private static void BuildPaint(Page page)
         {
             page.CreateFunction(Lang.T("Paint strap on last held item"), Color.green,
-                (Action)StrapManager.PaintLastHeld);
+                StrapManager.PaintLastHeld);
             page.CreateFunction(Lang.T("Paint ALL straps with this look"), Color.green,
-                (Action)StrapManager.PaintAll);
+                StrapManager.PaintAll);
             page.CreateFunction(Lang.T("Strap on last held item follows global look"), Color.white,
-                (Action)StrapManager.UnpaintLastHeld);
+                StrapManager.UnpaintLastHeld);
             for (int slot = 1; slot <= 3; slot++)
             {
                 int n = slot;
@@ -348,7 +348,7 @@ namespace SlingMod
             }
 
             page.CreateFunction(Lang.T("Next of the saved looks"), Color.cyan,
-                (Action)StrapManager.NextSlot);
+                StrapManager.NextSlot);
             AddEnum(page, Lang.T("Button for the next look (hold a strap)"), typeof(LookButtonKind), SlingSettings.LookButton);
         }
 
@@ -359,7 +359,7 @@ namespace SlingMod
             page.CreateFunction(Lang.T("Shorter (last held item)"), Color.yellow,
                 () => StrapManager.AdjustLengthLastHeld(-0.1f));
             page.CreateFunction(Lang.T("Automatic length (last held item)"), Color.white,
-                (Action)StrapManager.ResetLengthLastHeld);
+                StrapManager.ResetLengthLastHeld);
             AddBool(page, Lang.T("Smart length: longer guns get longer straps"), SlingSettings.SmartLength);
         }
 
@@ -397,7 +397,7 @@ namespace SlingMod
                 AddBool(p, Lang.T("Match gun color (if readable)"), SlingSettings.MatchGun);
                 AddBool(p, Lang.T("Turn red when stretched"), SlingSettings.TensionColor);
                 p.CreateFunction(Lang.T("Reload the chosen picture"), Color.white,
-                    (Action)Textures.ReloadCustom);
+                    Textures.ReloadCustom);
                 p.CreateFunction(Lang.T("Next picture (pictures folder)"), Color.green,
                     () => Textures.NextPicture(1));
                 p.CreateFunction(Lang.T("Previous picture"), Color.yellow,
@@ -414,18 +414,18 @@ namespace SlingMod
             {
                 AddEnum(p, Lang.T("Dirt (the strap gets dirty with use)"), typeof(DirtModeKind), SlingSettings.DirtMode);
                 p.CreateFunction(Lang.T("Wash the strap on the last held item"), Color.cyan,
-                    (Action)StrapManager.CleanLastHeld);
+                    StrapManager.CleanLastHeld);
                 p.CreateFunction(Lang.T("Wash ALL straps"), Color.cyan,
-                    (Action)StrapManager.CleanAll);
+                    StrapManager.CleanAll);
             });
         }
 
         private static void BuildCalibration(Page page)
         {
             page.CreateFunction(Lang.T("Laser test (20 s)"), Color.white,
-                (Action)Calibration.StartLaserTest);
+                Calibration.StartLaserTest);
             page.CreateFunction(Lang.T("Cancel calibration"), Color.yellow,
-                (Action)(() => Calibration.Cancel(true)));
+                () => Calibration.Cancel(true));
             AddEnum(page, Lang.T("Laser hand"), typeof(HandChoice), SlingSettings.CalibHand);
             AddEnum(page, Lang.T("Place button"), typeof(Btn), SlingSettings.CalibButton);
             AddEnum(page, Lang.T("Laser direction"), typeof(LaserAxis), SlingSettings.LaserAxis);
@@ -441,11 +441,11 @@ namespace SlingMod
             AddBool(page, Lang.T("Move the strap to the item in your other hand (trigger)"), SlingSettings.SwapByHand);
             AddInt(page, Lang.T("Most straps at the same time"), SlingSettings.MaxStraps, 1f, 1f, 8f);
             page.CreateFunction(Lang.T("Share my look (copy + look_export.txt)"), Color.cyan,
-                (Action)StrapStyle.ExportLook);
+                StrapStyle.ExportLook);
             page.CreateFunction(Lang.T("Take a look (clipboard or look_import.txt)"), Color.cyan,
-                (Action)StrapStyle.ImportLook);
+                StrapStyle.ImportLook);
             page.CreateFunction(Lang.T("Write a diagnostics report"), Color.white,
-                (Action)Diagnostics.Write);
+                Diagnostics.Write);
             Section(page, Lang.T("Safety and backups"), BuildSafety);
         }
 
@@ -453,17 +453,17 @@ namespace SlingMod
         {
             AddBool(page, Lang.T("Simplify by itself when slow"), SlingSettings.AutoSimplify);
             page.CreateFunction(Lang.T("Run the self-test (selftest.txt)"), Color.green,
-                (Action)SelfTest.Run);
+                SelfTest.Run);
             page.CreateFunction(Lang.T("Write one support file (support.txt)"), Color.cyan,
-                (Action)Support.Write);
+                Support.Write);
             page.CreateFunction(Lang.T("Clean up objects left behind (no strap or tape in use)"), Color.white,
-                (Action)Cleanup.Run);
+                Cleanup.Run);
             page.CreateFunction(Lang.T("Back up my settings"), Color.white,
-                (Action)SettingsBackup.Backup);
+                SettingsBackup.Backup);
             page.CreateFunction(Lang.T("Restore my settings from the backup"), Color.yellow,
-                (Action)SettingsBackup.Restore);
+                SettingsBackup.Restore);
             page.CreateFunction(Lang.T("Reset ALL settings to normal"), Color.red,
-                (Action)SettingsBackup.ResetAll);
+                SettingsBackup.ResetAll);
         }
 
         private static void BuildRealism(Page page)
@@ -503,7 +503,7 @@ namespace SlingMod
                 AddLanguage(p);
                 AddBool(p, Lang.T("Notifications"), SlingSettings.Notifications);
                 AddBool(p, Lang.T("Show short tips (first steps)"), SlingSettings.ShowTips);
-                p.CreateFunction(Lang.T("Show the tips again from the start"), Color.cyan, (Action)Tips.Reset);
+                p.CreateFunction(Lang.T("Show the tips again from the start"), Color.cyan, Tips.Reset);
             });
 
             Section(page, Lang.T("Buzz and sounds"), p =>
@@ -533,7 +533,7 @@ namespace SlingMod
                 AddBool(p, Lang.T("Show my straps to other players"), SlingSettings.ShareStraps);
                 AddBool(p, Lang.T("Show the straps of other players"), SlingSettings.SeeStraps);
                 p.CreateFunction(Lang.T("Fusion link: tell me what is going on"), Color.cyan,
-                    (Action)FusionBridge.Say);
+                    FusionBridge.Say);
             });
 
             Section(page, Lang.T("Feel presets"), p =>

@@ -397,8 +397,8 @@ internal static class Textures
         for (int y = 0; y < 32; y++)
             for (int x = 0; x < 32; x++)
             {
-                int cxx = x / 4, cyy = y / 4;
-                float n = Hash01(cxx, cyy, 5) * 0.6f + Hash01(cxx / 2, cyy / 2, 6) * 0.4f;
+                int cellX = x / 4, cellY = y / 4;
+                float n = Hash01(cellX, cellY, 5) * 0.6f + Hash01(cellX / 2, cellY / 2, 6) * 0.4f;
                 float c = n < 0.38f ? 0.22f : n < 0.62f ? 0.55f : 1f;
                 t.SetPixel(x, y, new Color(c, c, c, 1f));
             }
@@ -421,10 +421,10 @@ internal static class Textures
 
                 float wood = Smooth01(-1.38f, -1.02f, n);   // background (tone 1)
                 float tan = Smooth01(-0.18f, 0.18f, n);     // background (tone 0)
-                float black = Smooth01(1.22f, 1.58f, n);    // stains (tone 2)
+                float stain = Smooth01(1.22f, 1.58f, n);    // stains (tone 2)
                 Color c = Color.Lerp(tones[3], tones[1], wood);
                 c = Color.Lerp(c, tones[0], tan);
-                c = Color.Lerp(c, tones[2], black);
+                c = Color.Lerp(c, tones[2], stain);
 
                 float wear = 0.97f + (Hash01(x, y, 2) - 0.5f) * 0.06f;
                 t.SetPixel(x, y, new Color(c.r * wear, c.g * wear, c.b * wear, 1f));
@@ -573,7 +573,7 @@ internal static class Textures
         for (int y = 0; y < H; y++)
             for (int x = 0; x < W; x++)
             {
-                float fibre = VNoise(x, y * 4, 8, Count, W, 256);
+                float fibre = VNoise(x, y * 4, 8, 11, W, 256);
                 float v = 0.78f + (fibre - 0.5f) * 0.30f + (Hash01(x, y, 12) - 0.5f) * 0.08f;
                 t.SetPixel(x, y, new Color(v, v, v, 1f));
             }
