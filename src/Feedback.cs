@@ -46,7 +46,7 @@ namespace SlingMod
             amount *= Mathf.Clamp(SlingSettings.BuzzStrength.Value, 0.2f, 1.5f);
             try
             {
-                object controller = right ? (object)Player.RightController : Player.LeftController;
+                object controller = right ? Player.RightController : Player.LeftController;
                 if (controller == null) return;
 
                 Type type = controller.GetType();
@@ -59,15 +59,15 @@ namespace SlingMod
                     args = new object[hapticsParams.Length];
                     for (int i = 0; i < args.Length; i++)
                         args[i] = hapticsParams[i].ParameterType == typeof(float)
-                            ? (object)Mathf.Clamp(amount, 0.05f, 1f)
+                            ? Mathf.Clamp(amount, 0.05f, 1f)
                             : hapticsArgs[i];
                 }
 
-                object handlers = hapticsMember is PropertyInfo p ? p.GetValue(controller)
-                                 : ((FieldInfo)hapticsMember).GetValue(controller);
-                if (handlers == null) return;
+                object haptics = hapticsMember is PropertyInfo p ? p.GetValue(controller)
+                                : ((FieldInfo)hapticsMember).GetValue(controller);
+                if (haptics == null) return;
 
-                hapticsMethod.Invoke(handlers, args);
+                hapticsMethod.Invoke(haptics, args);
                 hapticsErrors = 0;
             }
             catch (Exception e)
@@ -292,7 +292,7 @@ namespace SlingMod
             for (int h = 0; h < hits; h++)
             {
                 int at = (int)(((float)h / hits + (float)rng.NextDouble() * 0.09f) * n * 0.9f);
-                float pitch = 0.35f + (float)rng.NextDouble() * 0.45f;
+                float loudness = 0.35f + (float)rng.NextDouble() * 0.45f;
                 double f1 = 2300 + rng.NextDouble() * 2400;
                 double f2 = f1 * 1.51;
                 int len = 4200;
@@ -302,7 +302,7 @@ namespace SlingMod
                     float env = Mathf.Exp(-70f * (float)s) * Mathf.Clamp01(i / 12f);
                     float v = (float)(System.Math.Sin(2 * System.Math.PI * f1 * s) * 0.6
                             + System.Math.Sin(2 * System.Math.PI * f2 * s) * 0.35);
-                    data[at + i] += v * env * pitch * 0.45f;
+                    data[at + i] += v * env * loudness * 0.45f;
                 }
             }
             for (int i = 0; i < n; i++) data[i] = Mathf.Clamp(data[i], -1f, 1f);
@@ -398,9 +398,9 @@ namespace SlingMod
             try
             {
                 AudioClip clip; float volume = Mathf.Clamp01(strength);
-                if (strapKind == 6 || strapKind == 13) { clip = rattleClip != null ? rattleClip : (rattleClip = MakeRattle()); }
-                else if (strapKind == 2 || strapKind == 12) { clip = creakClip != null ? creakClip : (creakClip = MakeCreak()); volume *= 0.8f; }
-                else if (strapKind == 7) { return; }
+                if (strapKind == StrapKinds.Chain || strapKind == StrapKinds.BeadChain) { clip = rattleClip != null ? rattleClip : (rattleClip = MakeRattle()); }
+                else if (strapKind == StrapKinds.Leather || strapKind == StrapKinds.Studded) { clip = creakClip != null ? creakClip : (creakClip = MakeCreak()); volume *= 0.8f; }
+                else if (strapKind == StrapKinds.Neon) { return; }
                 else { clip = rustleClip != null ? rustleClip : (rustleClip = MakeRustle()); volume *= 0.55f; }
                 PlayClip(clip, position, volume);
             }

@@ -114,8 +114,8 @@ namespace SlingMod
                 {
                     snap.Flags |= 1;
                     snap.Look = s.CurrentLook().Serialize();
-                    int st = SlingSettings.Patch.Value;
-                    snap.Patch = (byte)(st == 9 ? 0 : Mathf.Clamp(st, 0, TextArt.PatchNames.Length - 1));
+                    int patch = SlingSettings.Patch.Value;
+                    snap.Patch = (byte)(patch == 9 ? 0 : Mathf.Clamp(patch, 0, TextArt.PatchNames.Length - 1));
                     snap.Text = StrapNet.CleanText(SlingSettings.TagText.Value);
                 }
                 packet.Straps.Add(snap);

@@ -155,14 +155,14 @@ namespace SlingMod
             if (reader) Packet = new StrapPacket();
             else if (Packet == null) Packet = new StrapPacket();
             // The layout's version is carried in the data. Only version 1 is understood.
-            byte version = 1;
+            byte version = StrapNet.Format;
             serializer.SerializeValue(ref version);
-            if (version != 1) return;
+            if (version != StrapNet.Format) return;
             // Bound what the reader allocates and what the writer offers, whatever the caller put
             // in the list.
-            byte n = reader ? (byte)0 : (byte)System.Math.Min(Packet.Straps.Count, 4);
+            byte n = reader ? (byte)0 : (byte)System.Math.Min(Packet.Straps.Count, StrapNet.MaxOnWire);
             serializer.SerializeValue(ref n);
-            if (n > 4) n = 4;
+            if (n > StrapNet.MaxOnWire) n = StrapNet.MaxOnWire;
             for (int i = 0; i < n; i++)
             {
                 var s = reader ? new StrapSnap() : Packet.Straps[i];

@@ -28,8 +28,8 @@ namespace SlingMod
         {
             // The time the mod took this frame, folded into an average.
             // Capped so one hitch does not blind the average for several seconds.
-            var msPerFrame = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
-            float ms = (float)(Safe.TakeFrameTicks() * msPerFrame);
+            var msPerTick = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            float ms = (float)(Safe.TakeFrameTicks() * msPerTick);
             ms = Mathf.Clamp(ms, 0f, 25f);
             if (!seeded) { seeded = true; AverageMs = ms; } else { AverageMs += (ms - AverageMs) * 0.04f; }
             if (AverageMs > WorstAverageMs) WorstAverageMs = AverageMs;
