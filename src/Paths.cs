@@ -1,5 +1,5 @@
 using System.IO;
-using MelonLoader;
+using MelonLoader.Utils;
 
 namespace SlingMod;
 

@@ -2,7 +2,7 @@
 // (UserData under the working folder, made when missing).
 using System.IO;
 
-namespace MelonLoader
+namespace MelonLoader.Utils
 {
     public static class MelonEnvironment
     {

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using MelonLoader.Utils;
 
 namespace MelonLoader
 {
