@@ -106,7 +106,7 @@ namespace SlingMod
             if (now < nextSend) return;
             nextSend = now + Interval;
             if (!online && !sharing) return;   // nothing to say and nothing left of what was said
-            var p = online ? StrapShare.Build(BoneLib.Player.Head, (round++ & 3) == 0) : new StrapPacket();   // geometry every fourth packet
+            var p = online ? StrapShare.Build(BoneLib.Player.Head, (round++ & 3) == 0) : new StrapPacket();   // the look every fourth packet
             if (p == null) return;
             if (p.Straps.Count == 0)
             {
